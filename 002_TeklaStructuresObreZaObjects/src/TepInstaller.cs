@@ -1,0 +1,544 @@
+using Tekla.Structures.ObreZa.CommonUtilities;
+
+namespace Tekla.Structures.ObreZa.Objects
+{
+    /// <summary>
+    /// Installs one package into one target version. PackageFileExists must run before
+    /// OpenPackageAndInstallFiles, because it sets the package path that every later step reads.
+    /// </summary>
+    public class TepInstaller
+    {
+        #region Fields
+
+        private readonly TeklaVersion targetTeklaVersion;
+        private readonly string targetTeklaVersionDataDir;
+        private string uninstallFolder;
+        private string packageFilePath;
+        private System.Collections.Generic.List<string> registryEdits;
+
+        #endregion
+
+        #region Constructors
+
+        public TepInstaller(TeklaVersion targetVersion, string dataDir, string teklaBinDir, IEnvironmentsTracker tracker, string tempFolder = null)
+        {
+            targetTeklaVersion = targetVersion;
+            targetTeklaVersionDataDir = dataDir;
+            this.TargetTeklaVersionBinDir = teklaBinDir;
+            this.SharedFiles = new System.Collections.Generic.List<string>();
+            EnvironmentsTracker = tracker;
+
+            // A caller-supplied temp folder is used as given. The default folder is created clean
+            // instead. If that fails, TempFolder may be empty, and the install later stops at the
+            // whitespace check.
+            if (!string.IsNullOrWhiteSpace(tempFolder))
+            {
+                TempFolder = tempFolder;
+                return;
+            }
+
+            if (string.IsNullOrWhiteSpace(tempFolder) && !this.SetupUserTempFolder())
+            {
+                var message = "Trying to install on a system where unable to find or set user's temp folder path.";
+                Logger.Instance.WriteErrorMessageToLog(message);
+            }
+        }
+
+        #endregion
+
+        #region Properties
+
+        public TepRollBackFileTracker BackupFileTracker { get; private set; }
+
+        public TepInstalledFileTracker InstalledFileTracker { get; private set; }
+
+        public string TempFolder { get; private set; }
+
+        public TepInstallationDefinition InstallationDefinition { get; private set; }
+
+        public string TargetTeklaVersionBinDir { get; private set; }
+
+        public System.Collections.Generic.IList<string> SharedFiles { get; }
+
+        public IEnvironmentsTracker EnvironmentsTracker { get; private set; }
+
+        #endregion
+
+        #region Public Methods
+
+        public bool OpenPackageAndInstallFiles(bool deletePackageFile)
+        {
+            try
+            {
+                this.BackupFileTracker = new TepRollBackFileTracker();
+                Logger.Instance.WriteMessageToLog("Package file found.");
+                using (var package = System.IO.Packaging.Package.Open(packageFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                {
+                    // Each package gets a fresh GUID state, so ids from an earlier install in the
+                    // same process don't carry over.
+                    GuidTracker.ReInitialize();
+                    // The checks short-circuit in order. The manifest must be read before the
+                    // version check, which uses InstallationDefinition. The temp folder must exist
+                    // before extraction, and extraction must happen before files are compared.
+                    if (!ReadAndValidatePackageManifest(package) ||
+                        !PackageIsInstallableToSelectedVersion() ||
+                        string.IsNullOrWhiteSpace(TempFolder) || !ExtractFilesToTempFolder(package) ||
+                        !CompareSourceFilesInTempFolderToManifest())
+                    {
+                        return false;
+                    }
+                }
+
+                // The package is closed before installing, so the file can later be moved or
+                // copied into the uninstall folder.
+                if (ProcessInstallation())
+                {
+                    // When nothing was installed, no uninstall folder is written and no shared
+                    // counters are changed. The install still counts as a success.
+                    if (InstalledFileTracker.FileList.Count <= 0 && InstalledFileTracker.FolderList.Count <= 0)
+                    {
+                        Logger.Instance.WriteMessageToLog(
+                            "The installation was processed without error, but no files or folders were installed.");
+                        return true;
+                    }
+
+                    if (SaveUninstallResources(deletePackageFile))
+                    {
+                        // Shared-file counters are incremented only after the uninstall record is
+                        // saved. Their failures are logged but don't fail the install.
+                        this.UpdateSharedFilesInfo();
+                        return true;
+                    }
+                }
+
+                // This path covers both a failed feature install and a failed save of the
+                // uninstall resources.
+                Logger.Instance.WriteErrorMessageToLog("Error encountered - Rolling back installation.");
+                if (!this.RollBackInstallation())
+                {
+                    Logger.Instance.WriteErrorMessageToLog("Encountered errors rolling back installation.");
+                }
+                else
+                {
+                    Logger.Instance.WriteMessageToLog("Installation rolled back successfully.");
+                }
+
+                return false;
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Instance.WriteErrorMessageToLog("Package file may be open or locked - please check and retry.");
+                Logger.Instance.WriteExceptionToLog(ex);
+                return false;
+            }
+            finally
+            {
+                // The cleanup runs on every path, including early returns and exceptions. If the
+                // package is still in the to-be-installed queue afterwards, it is moved to
+                // cancelled installations.
+                DeleteTepTempFolders();
+                RemovePackageIfStillQueued();
+            }
+        }
+
+        public bool PackageFileExists(string packageFile)
+        {
+            packageFilePath = packageFile;
+            var fileStatus = new FileStatusWrapper().GetFileStatus(packageFilePath);
+            Logger.Instance.WriteMessageToLog("Looking for package file:", packageFilePath);
+            if (fileStatus != FileStatus.FileExistsSource && fileStatus != FileStatus.FileExistsNotWriteable)
+            {
+                Logger.Instance.WriteMessageToLog("Error - Package file not found.");
+                return false;
+            }
+
+            return true;
+        }
+
+        private static void DeleteTepTempFolders()
+        {
+            // This always deletes the default Tekla_TEP folder, even when a custom TempFolder was
+            // passed to the constructor.
+            var tepTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Tekla_TEP");
+            if (!FileUtilities.DeleteFilesAndFoldersRecursively(tepTempFolder))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Error - unable to clean up the temporary folder: " + tepTempFolder);
+            }
+        }
+
+        #endregion
+
+        #region Private Methods
+
+        private bool SaveUninstallResources(bool deletePackageFile = true)
+        {
+            // Order matters. The folder must exist before the package, manifest and icon are
+            // copied and the record is written. Each step runs only if the previous one succeeded.
+            return
+                SetupUninstallFolder() &&
+                SavePackageFileInUninstallFolder(deletePackageFile) &&
+                CopyManifestToUninstallFolder() &&
+                CopyIconToUninstallFolder() &&
+                WriteInstalledFileRecord();
+        }
+
+        private bool ReadAndValidatePackageManifest(System.IO.Packaging.Package package)
+        {
+            this.InstallationDefinition = TepInstallationDefinition.CreateDefinitionFromPackageManifest(package, targetTeklaVersion, targetTeklaVersionDataDir, this.EnvironmentsTracker);
+            return this.InstallationDefinition != null;
+        }
+
+        private bool SetupUserTempFolder()
+        {
+            var newTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Tekla_TEP");
+            this.TempFolder = newTempFolder;
+            Logger.Instance.WriteMessageToLog("Setting temporary folder to:", newTempFolder);
+            return FileUtilities.CreateCleanFolder(newTempFolder);
+        }
+
+        private bool ExtractFilesToTempFolder(System.IO.Packaging.Package package)
+        {
+            foreach (var packagePart in package.GetParts())
+            {
+                // A part URI such as "/Data/a%20b.txt" becomes "Data/a b.txt". It is resolved
+                // against the temp folder, then checked, so ".." segments can't escape.
+                var pathString = System.Uri.UnescapeDataString(packagePart.Uri.ToString().TrimStart('/'));
+                var outputPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(this.TempFolder, pathString));
+                if (!IsPathInsideFolder(outputPath, this.TempFolder))
+                {
+                    Logger.Instance.WriteErrorMessageToLog("Error - Package part resolves outside the temporary folder:", pathString);
+                    return false;
+                }
+
+                var outputPathDir = System.IO.Path.GetDirectoryName(outputPath);
+                if (outputPathDir == null || (!System.IO.Directory.Exists(outputPathDir) && !FileUtilities.CreateDirectory(outputPathDir)))
+                {
+                    // if the directory doesn't exist, and we cannot create it, we've failed.
+                    return false;
+                }
+
+                using (var packageStream = packagePart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                {
+                    // OpenWrite doesn't truncate. Files written here rely on CreateCleanFolder
+                    // having emptied the default temp folder first.
+                    using (var destinationStream = System.IO.File.OpenWrite(outputPath))
+                    {
+                        packageStream.CopyTo(destinationStream);
+                    }
+                }
+            }
+
+            return true;
+        }
+
+        private static bool IsPathInsideFolder(string fullPath, string folder)
+        {
+            var baseFolder = System.IO.Path.GetFullPath(folder);
+            // A trailing separator is added so that a sibling folder with the same prefix, such as
+            // "C:\Temp\Tekla_TEP2", does not match "C:\Temp\Tekla_TEP". The comparison ignores
+            // case to match Windows paths.
+            if (!baseFolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), System.StringComparison.Ordinal) &&
+                !baseFolder.EndsWith(System.IO.Path.AltDirectorySeparatorChar.ToString(), System.StringComparison.Ordinal))
+            {
+                baseFolder += System.IO.Path.DirectorySeparatorChar;
+            }
+
+            return fullPath.StartsWith(baseFolder, System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        private bool CompareSourceFilesInTempFolderToManifest()
+        {
+            Logger.Instance.WriteMessageToLog("Checking extracted files against package manifest.");
+            var result = true;
+            var fileList = this.InstallationDefinition.GetListOfFilesToPackage();
+            if (fileList.Count > 0)
+            {
+                foreach (var tepFile in fileList)
+                {
+                    var sourceFileLocation = tepFile.SourcePath.GetLocationUriString().Replace('/', '\\');
+                    var fileToLookFor = System.IO.Path.Combine(this.TempFolder, sourceFileLocation);
+                    Logger.Instance.WriteMessageToLog("Looking for:", fileToLookFor);
+                    // Wildcard entries can't be checked for existence, so they are skipped with a
+                    // warning rather than counted as missing.
+                    if (TepObjectUtilities.PathEndsWithWildcards(fileToLookFor))
+                    {
+                        Logger.Instance.WriteMessageToLog("Warning - unable to verify the existence of files when using wildcards in definition");
+                        continue;
+                    }
+
+                    var tryCount = 0;
+                    // The loop polls up to 10 times, sleeping 1 ms each time, in case the
+                    // extracted files are not yet visible. The final check below decides the
+                    // result.
+                    while (!System.IO.File.Exists(fileToLookFor) && tryCount++ < 10)
+                    {
+                        System.Threading.Thread.Sleep(1);
+                        Logger.Instance.WriteMessageToLog("Retrying, count =", tryCount.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                    }
+
+                    if (!System.IO.File.Exists(fileToLookFor))
+                    {
+                        result = false;
+                        Logger.Instance.WriteMessageToLog("File missing from unpacked files:", fileToLookFor);
+                    }
+                    else
+                    {
+                        Logger.Instance.WriteMessageToLog("Found:", fileToLookFor);
+                    }
+                }
+            }
+
+            Logger.Instance.WriteMessageToLog(
+                result ? "All expected files present." : "Some expected files missing or inaccessible.");
+            Logger.Instance.WriteBlankLine();
+            return result;
+        }
+
+        private bool ProcessInstallation()
+        {
+            // A new tracker is created for each install, so its file and folder lists only hold
+            // what this run installs.
+            this.InstalledFileTracker = new TepInstalledFileTracker(InstallationDefinition.Product);
+
+            if (!System.IO.Directory.Exists(TempFolder))
+            {
+                return false;
+            }
+
+            var installationResult = true;
+            
+            foreach (var keyValuePair in InstallationDefinition.FeatureDictionary)
+            {
+                var tepFeature = keyValuePair.Value;
+                // Short-circuit evaluation means features after the first failure are not
+                // installed.
+                installationResult = installationResult && tepFeature.Install(this);
+            }
+
+            return installationResult;
+        }
+
+        private bool RollBackInstallation()
+        {
+            var result = true;
+            // The non-short-circuit '&' makes both rollbacks run even when the first one fails.
+            return result
+                   & BackupFileTracker.RollBackFiles()
+                   & this.RollBackSharedFilesInfo();
+        }
+
+        private bool SetupUninstallFolder()
+        {
+            Logger.Instance.WriteMessageToLog("Setting up the uninstall folder.");
+            // The folder is named "{name}{version}{upgradeCode}", for example "{Tool}{1.0}{abc}".
+            // Reinstalling the same product and version reuses the folder after cleaning it.
+            var uninstallFolderName = "{" + InstallationDefinition.Product.ProductName + "}" + "{" + InstallationDefinition.Product.ProductVersion + "}" + "{" + InstallationDefinition.Product.UpgradeCode + "}";
+            var fullUninstallFolder = System.IO.Path.Combine(TepObjectUtilities.GetInstalledExtensionsFolderPathForVersion(targetTeklaVersionDataDir), uninstallFolderName);
+
+            Logger.Instance.WriteMessageToLog("Setting uninstall folder to:", fullUninstallFolder);
+            uninstallFolder = fullUninstallFolder;
+            return FileUtilities.CreateCleanFolder(fullUninstallFolder);
+        }
+
+        private bool CopyManifestToUninstallFolder()
+        {
+            Logger.Instance.WriteMessageToLog("Copying manifest from temporary folder to uninstall folder.");
+            var manifestFile = System.IO.Path.Combine(this.TempFolder, "Manifest.xml");
+            if (!System.IO.File.Exists(manifestFile))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Error - Unable to find manifest file in temporary folder.", manifestFile);
+                return false;
+            }
+
+            var manifestDestination = System.IO.Path.Combine(this.uninstallFolder, "Manifest.xml");
+
+            try
+            {
+                System.IO.File.Copy(manifestFile, manifestDestination, true);
+                Logger.Instance.WriteMessageToLog("Manifest copied successfully.");
+                Logger.Instance.WriteBlankLine();
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Instance.WriteExceptionToLog(ex);
+                return false;
+            }
+        }
+
+        private bool CopyIconToUninstallFolder()
+        {
+            Logger.Instance.WriteMessageToLog("Copying icon from temporary folder to uninstall folder.");
+            var iconFile = System.IO.Path.Combine(this.TempFolder, "Icon.png");
+            if (!System.IO.File.Exists(iconFile))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Unable to find icon file in temporary folder:", iconFile);
+                // A missing icon doesn't fail the install. A failed copy of an existing icon does.
+                return true; // a missing package icon isn't an issue.
+            }
+
+            var iconDestination = System.IO.Path.Combine(this.uninstallFolder, "Icon.png");
+            try
+            {
+                System.IO.File.Copy(iconFile, iconDestination, true);
+                Logger.Instance.WriteMessageToLog("Icon copied.");
+                Logger.Instance.WriteBlankLine();
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Instance.WriteExceptionToLog(ex);
+                return false;
+            }
+        }
+
+        private bool SavePackageFileInUninstallFolder(bool deletePackageFile = true)
+        {
+            Logger.Instance.WriteMessageToLog("Moving package file to uninstall folder.");
+            if (!System.IO.File.Exists(packageFilePath))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Unable to find package file to archive:", packageFilePath);
+                return false;
+            }
+
+            var packageFileName = System.IO.Path.GetFileName(packageFilePath);
+            if (string.IsNullOrEmpty(packageFileName))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Unable to get file name from ", packageFilePath);
+                return false;
+            }
+
+            var packageDestinationFile = System.IO.Path.Combine(this.uninstallFolder, packageFileName);
+            try
+            {
+                // File.Move throws if the destination exists, so any older archived copy is
+                // deleted first.
+                if (System.IO.File.Exists(packageDestinationFile))
+                {
+                    System.IO.File.Delete(packageDestinationFile);
+                }
+
+                var packageDestinationDirectory = new System.IO.FileInfo(packageDestinationFile).DirectoryName;
+                if (deletePackageFile)
+                {
+                    System.IO.File.Move(packageFilePath, packageDestinationFile);
+                    Logger.Instance.WriteMessageToLog("Package file moved to: " + packageDestinationDirectory);
+                }
+                else
+                {
+                    System.IO.File.Copy(packageFilePath, packageDestinationFile);
+                    Logger.Instance.WriteMessageToLog("Package file moved.");
+                }
+
+                // Any package folder left empty under the to-be-installed folder is removed, so
+                // the queue does not keep empty subfolders.
+                FileUtilities.DeletePackageFolderTreeIfEmptyChildOfToBeInstalledFolder(packageFilePath, TepObjectUtilities.GetPackagesToInstallFolderPathForVersion(targetTeklaVersionDataDir));
+                Logger.Instance.WriteBlankLine();
+                return true;
+            }
+            catch (System.Exception ex)
+            {
+                Logger.Instance.WriteExceptionToLog(ex);
+                return false;
+            }
+        }
+
+        private bool WriteInstalledFileRecord()
+        {
+            Logger.Instance.WriteMessageToLog("Writing installed file record to uninstall folder.");
+            var uninstallRecordPath = System.IO.Path.Combine(this.uninstallFolder, "UninstallRecord", "InstalledFiles.xml");
+            var dir = System.IO.Path.GetDirectoryName(uninstallRecordPath);
+            if (dir != null && !System.IO.Directory.Exists(dir))
+            {
+                try
+                {
+                    FileUtilities.CreateDirectory(dir);
+                }
+                catch (System.Exception ex)
+                {
+                    Logger.Instance.WriteExceptionToLog(ex);
+                    return false;
+                }
+            }
+
+            return this.InstalledFileTracker.WriteUninstallRecordToXmlFile(uninstallRecordPath);
+        }
+
+        private bool PackageIsInstallableToSelectedVersion()
+        {
+            if (this.InstallationDefinition.Product.CanInstallToVersion(targetTeklaVersion))
+            {
+                return true;
+            }
+
+            Logger.Instance.WriteErrorMessageToLog("Error - This package does not support Tekla Structures version:", (string)targetTeklaVersion);
+            // An unsupported package is moved out of the queue here, so it is not retried against
+            // this version.
+            TepObjectUtilities.MovePackageToCancelledInstallationsFolder(targetTeklaVersionDataDir, packageFilePath);
+            return false;
+        }
+
+        private void UpdateSharedFilesInfo()
+        {
+            var success = true;
+            registryEdits = new System.Collections.Generic.List<string>();
+            foreach (var sharedFile in this.SharedFiles)
+            {
+                // A false return counts as a failure. Only files whose counter was incremented are
+                // recorded, so rollback decrements exactly those.
+                var registryEditWasNeeded = TepObjectUtilities.IncrementSharedFileCounter(sharedFile);
+                if (registryEditWasNeeded)
+                {
+                    registryEdits.Add(sharedFile);
+                }
+
+                success &= registryEditWasNeeded;
+            }
+
+            if (!success)
+            {
+                Logger.Instance.WriteErrorMessageToLog("Warning - encountered problems updating the shared files records but installation will continue.");
+            }
+        }
+
+        private bool RollBackSharedFilesInfo()
+        {
+            // If the counters were never updated, for example when the failure happened before
+            // UpdateSharedFilesInfo, there is nothing to undo.
+            if (registryEdits == null)
+            {
+                return true;
+            }
+
+            var success = true;
+            foreach (var sharedFile in registryEdits)
+            {
+                 success &= TepObjectUtilities.DecrementSharedFileCounter(sharedFile);
+            }
+
+            return success;
+        }
+
+        private void RemovePackageIfStillQueued() 
+        {
+            if(!System.IO.File.Exists(packageFilePath))
+            {
+                return;
+            }
+
+            var toBeInstalledFolder = TepObjectUtilities.GetPackagesToInstallFolderPathForVersion(targetTeklaVersionDataDir);
+            // The package is only moved when its path contains the to-be-installed folder,
+            // ignoring case. Packages installed from elsewhere are left in place.
+            if (packageFilePath.IndexOf(toBeInstalledFolder, System.StringComparison.InvariantCultureIgnoreCase) < 0)
+            {
+                return;
+            }
+
+            Logger.Instance.WriteMessageToLog("The package file remains in the queue, attempting to move it to the cancelled installations folder.");
+            TepObjectUtilities.MovePackageToCancelledInstallationsFolder(targetTeklaVersionDataDir, packageFilePath);
+            FileUtilities.DeletePackageFolderTreeIfEmptyChildOfToBeInstalledFolder(packageFilePath, TepObjectUtilities.GetPackagesToInstallFolderPathForVersion(targetTeklaVersionDataDir));
+        }
+
+        #endregion
+    }
+}
