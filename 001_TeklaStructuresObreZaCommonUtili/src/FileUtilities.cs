@@ -431,7 +431,7 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
         {
             if ((source == null) || (target == null))
             {
-                throw new ArgumentNullException(Logger.Instance.WriteNullParametersErrorMessage(nameof(FileUtilities), nameof(CopyStream), "source", "target"));
+                throw new ArgumentNullException(Logger.Instance.WriteNullParametersErrorMessage(nameof(FileUtilities), nameof(CopyStream), new[] { "source", "target" }));
             }
 
             // Reads in 4096-byte chunks until Read returns 0. Neither stream is flushed, rewound
@@ -511,6 +511,11 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                     FileSystemRights.FullControl, AccessControlType.Allow);
                 targetFileSecurity.AddAccessRule(usersRule);
                 file.SetAccessControl(targetFileSecurity);
+                return true;
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // The platform has no file access rules to grant, as under Mono.
                 return true;
             }
             catch (UnauthorizedAccessException)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Tekla.Structures.ObreZa.CommonUtilities;
 
-namespace Tekla.Structures.ObreZa.Objects
+namespace Tekla.Structures.ObreZa
 {
     /// <summary>
     /// Represents a TeklaStructures version in a standardized format.

@@ -53,7 +53,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 FileStatus outputFileStatus = new FileStatusWrapper().GetFileStatus(OutputFilePath);
 
                 // Must be an empty parameter, null or a valid full filename.
-                if (outputFileStatus == FileStatus.FileLocked || outputFileStatus == FileStatus.FileNotFound)
+                if (outputFileStatus == FileStatus.ExistsNotWritable || outputFileStatus == FileStatus.MissingNotWritable)
                 {
                     Logger.Instance.WriteErrorMessageToLog("Error - Output file is not writeable: ", OutputFilePath);
                     fileValidationPassed = false;
@@ -73,7 +73,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // can be written, not whether it exists.
             Directory.CreateDirectory(LogFolderPath);
             FileStatus logFolderStatus = FileUtilities.GetFolderStatus(LogFolderPath);
-            if (logFolderStatus == FileStatus.FileLocked || logFolderStatus == FileStatus.FileNotFound)
+            if (logFolderStatus == FileStatus.ExistsNotWritable || logFolderStatus == FileStatus.MissingNotWritable)
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - Log folder is not writeable:", LogFolderPath);
                 fileValidationPassed = false;

@@ -168,7 +168,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 return false;
             }
 
-            string fileFolder = TepObjectUtilities.NormalisePath(Path.GetDirectoryName(resolvedFilePath), true);
+            string fileFolder = TepObjectUtilities.NormalisePath(Path.GetDirectoryName(resolvedFilePath), false);
 
             // A non-wildcard source must exist as a file. A wildcard source only needs its folder
             // to exist, even if nothing matches.
@@ -565,8 +565,9 @@ namespace Tekla.Structures.ObreZa.Objects
             bool success = true;
             foreach (var file in foundFiles)
             {
-                // Removing the folder prefix leaves a relative path with a leading backslash, for
-                // example "\sub\a.dll", which is trimmed before it is combined with the target.
+                // Removing the folder prefix leaves a relative path with a leading directory
+                // separator, for example "\sub\a.dll", which is trimmed before it is combined
+                // with the target.
                 string fileNameInFolder = file.Replace(folderName, string.Empty);
 
                 if (string.IsNullOrEmpty(fileNameInFolder))
@@ -576,7 +577,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 }
                 else
                 {
-                    string relativePath = Path.Combine(targetFolder, fileNameInFolder.TrimStart('\\'));
+                    string relativePath = Path.Combine(targetFolder, fileNameInFolder.TrimStart('\\', Path.DirectorySeparatorChar));
                     // Files this package has already installed are skipped, so overlapping
                     // wildcard entries do not back up and copy the same file twice.
                     if (unpacker.InstalledFileTracker.FileIsAlreadyInstalled(relativePath))

@@ -235,7 +235,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
             try
             {
-                IList<InstalledTeklaVersionRecord> installedTeklaStructuresVersions = TepObjectUtilities.GetInstalledTeklaVersionsCompatibleWithTep();
+                IEnumerable<InstalledTeklaVersionRecord> installedTeklaStructuresVersions = TepObjectUtilities.GetInstalledTeklaVersionsCompatibleWithTep();
                 foreach (InstalledTeklaVersionRecord installedVersionRecord in installedTeklaStructuresVersions)
                 {
                     string dataDir = installedVersionRecord.DataDirectory;

@@ -146,7 +146,7 @@ namespace Tekla.Structures.ObreZa.Objects
             packageFilePath = packageFile;
             var fileStatus = new FileStatusWrapper().GetFileStatus(packageFilePath);
             Logger.Instance.WriteMessageToLog("Looking for package file:", packageFilePath);
-            if (fileStatus != FileStatus.FileExistsSource && fileStatus != FileStatus.FileExistsNotWriteable)
+            if (fileStatus != FileStatus.ExistsWriteable && fileStatus != FileStatus.ExistsNotWritable)
             {
                 Logger.Instance.WriteMessageToLog("Error - Package file not found.");
                 return false;

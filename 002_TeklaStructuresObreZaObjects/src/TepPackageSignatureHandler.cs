@@ -57,7 +57,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			Logger.Instance.WriteMessageToLog("Attempting to apply digital signature to package:", packagePath);
 			var fileStatusWrapper = new FileStatusWrapper();
 			FileStatus pathStatus = fileStatusWrapper.GetFileStatus(packagePath);
-			if (pathStatus != FileStatus.FileExists)
+			if (pathStatus != FileStatus.ExistsWriteable)
 			{
 				Logger.Instance.WriteErrorMessageToLog("Error - package file does not exist.");
 				return false;

@@ -141,9 +141,9 @@ namespace Tekla.Structures.ObreZa.Objects
                 }
 
                 var filestatus = fileStatusWrapper.GetFileStatus(packageFilePath);
-                // A read-only status still lets the build go ahead, while a locked or unknown
-                // status fails at once without deleting anything.
-                if (filestatus ==  FileStatus.DoesNotExists || filestatus == FileStatus.ReadOnly)
+                // A writable status (missing or existing) lets the build go ahead, while a not
+                // writable status fails at once without deleting anything.
+                if (filestatus == FileStatus.MissingWriteable || filestatus == FileStatus.ExistsWriteable)
                 {
                     bool wasSuccessful;
                     using (var package = Package.Open(packageFilePath, FileMode.Create, FileAccess.ReadWrite))
@@ -167,7 +167,7 @@ namespace Tekla.Structures.ObreZa.Objects
                         Logger.Instance.WriteErrorMessageToLog("Error - failed to create installation package file:", packageFilePath);
                     }
                 }
-                else if (filestatus == FileStatus.DoesItIsLocked || filestatus == FileStatus.Unknown)
+                else if (filestatus == FileStatus.ExistsNotWritable || filestatus == FileStatus.MissingNotWritable)
                 {
                     Logger.Instance.WriteErrorMessageToLog(string.Format("Error - unable to create installation package file {0}, file status is {1}", packageFilePath, filestatus));
                     return false;

@@ -150,8 +150,9 @@ namespace Tekla.Structures.ObreZa.Objects
             }
 
             // The xml file defines paths containing backslashes ('\').
-            // If forward slashes appear, we can't resolve the path.
-            if (pathWithVariables.Contains("/"))
+            // If forward slashes appear where they are not the platform's directory separator,
+            // we can't resolve the path.
+            if (pathWithVariables.Contains("/") && System.IO.Path.DirectorySeparatorChar != '/')
             {
                 Logger.Instance.WriteErrorMessageToLog($"Error - Cannot resolve a path containing forward slashes ('/'): {pathWithVariables}");
                 return null;
