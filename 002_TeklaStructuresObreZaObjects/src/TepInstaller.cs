@@ -472,9 +472,9 @@ namespace Tekla.Structures.ObreZa.Objects
             }
 
             Logger.Instance.WriteErrorMessageToLog("Error - This package does not support Tekla Structures version:", (string)targetTeklaVersion);
-            // An unsupported package is moved out of the queue here, so it is not retried against
-            // this version.
-            TepObjectUtilities.MovePackageToCancelledInstallationsFolder(targetTeklaVersionDataDir, packageFilePath);
+            // The package is still open here, so a copy would fail while the delete may not. The
+            // finally block of OpenPackageAndInstallFiles moves a queued package out of the queue
+            // once it is closed, so it is not retried against this version.
             return false;
         }
 

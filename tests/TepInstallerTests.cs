@@ -1,0 +1,121 @@
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Tekla.Structures.ObreZa.CommonUtilities;
+using Tekla.Structures.ObreZa.Objects;
+using Xunit;
+
+namespace Tests
+{
+    public class TepInstallerTests
+    {
+        [Fact]
+        public void InstallPutsEveryFileInPlaceAndRecordsIt()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("readme.txt", "read me");
+                definition.AddSourceFile("tool.exe", "not really a program");
+                definition.AddSourceFile(Path.Combine("Macros", "First.cs"), "first");
+                definition.AddSourceFile(Path.Combine("Macros", "Sub", "Second.cs"), "second");
+                definition.AddSourceFile(Path.Combine("Macros", "notes.txt"), "not matched");
+                definition.Write(@"<File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>
+    <File Id=""Tool"" Source=""%SourceDir%\tool.exe"" Target=""%PluginDir%""/>
+    <File Id=""Macros"" Source=""%SourceDir%\Macros\*.cs"" Target=""%PluginDir%\Macros"" Recursive=""yes""/>
+    <Folder Id=""Empty"" Target=""%PluginDir%\Empty""/>");
+                Assert.True(definition.Package());
+
+                Assert.True(definition.Install(definition.PackagePath));
+
+                var installed = new[] { "readme.txt", "tool.exe", Path.Combine("Macros", "First.cs"), Path.Combine("Macros", "Sub", "Second.cs") };
+                foreach (var file in installed)
+                {
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(definition.Root, "Source", file)), File.ReadAllBytes(Path.Combine(definition.PluginDir, file)));
+                }
+
+                Assert.False(File.Exists(Path.Combine(definition.PluginDir, "Macros", "notes.txt")));
+                Assert.True(Directory.Exists(Path.Combine(definition.PluginDir, "Empty")));
+                var runtime = XDocument.Load(Path.Combine(definition.PluginDir, "tool.exe.config")).Root.Element("startup").Element("supportedRuntime");
+                Assert.Equal("v4.0", runtime.Attribute("version").Value);
+
+                foreach (var file in new[] { "TestTool.tsep", "Manifest.xml", "Icon.png" })
+                {
+                    Assert.True(File.Exists(Path.Combine(definition.InstalledFolder, file)), file);
+                }
+
+                var record = XDocument.Load(Path.Combine(definition.InstalledFolder, "UninstallRecord", "InstalledFiles.xml"));
+                var records = record.Descendants("File").ToDictionary(file => Path.GetFileName((string)file.Element("InstalledFile")), file => (string)file.Element("CheckSum"));
+                Assert.Equal(new[] { "First.cs", "Second.cs", "readme.txt", "tool.exe" }, records.Keys.OrderBy(name => name, System.StringComparer.Ordinal));
+                Assert.Equal(FileUtilities.GetCheckSum(Path.Combine(definition.PluginDir, "readme.txt")), records["readme.txt"]);
+                var folders = record.Descendants("InstalledFolder").Select(folder => (string)folder).ToList();
+                Assert.Contains(folders, folder => folder.EndsWith("Empty"));
+                Assert.Contains(folders, folder => folder.EndsWith("Sub"));
+            }
+        }
+
+        [Fact]
+        public void FilesForEnvironmentsThatAreNotInstalledAreSkipped()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("uk.txt", "uk");
+                definition.AddSourceFile("readme.txt", "read me");
+                definition.Write(@"<File Id=""Uk"" Source=""%SourceDir%\uk.txt"" Target=""%ukEnvFolder%""/>
+    <File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>");
+                Assert.True(definition.Package());
+
+                Assert.True(definition.Install(definition.PackagePath));
+
+                Assert.False(File.Exists(Path.Combine(definition.DataDir, "environments", "uk", "uk.txt")));
+                Assert.True(File.Exists(Path.Combine(definition.PluginDir, "readme.txt")));
+
+                var environments = Path.Combine(definition.DataDir, "Environments");
+                Directory.CreateDirectory(Path.Combine(environments, "usa"));
+                File.WriteAllText(Path.Combine(environments, "usa", "env_usa.ini"), "");
+                var tracker = new EnvironmentsTracker(definition.DataDir);
+                Assert.False(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "usa", "tools")));
+                Assert.False(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "common")));
+                Assert.True(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "uk")));
+            }
+        }
+
+        [Fact]
+        public void UnsupportedVersionCancelsAQueuedPackage()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("readme.txt", "read me");
+                definition.Write(@"<File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>");
+                Assert.True(definition.Package());
+                var queued = Path.Combine(TepObjectUtilities.GetPackagesToInstallFolderPathForVersion(definition.DataDir), "TestTool.tsep");
+                Directory.CreateDirectory(Path.GetDirectoryName(queued));
+                File.Copy(definition.PackagePath, queued);
+
+                Assert.False(definition.Install(queued, "2016.0"));
+
+                Assert.False(File.Exists(queued));
+                Assert.True(File.Exists(Path.Combine(TepObjectUtilities.GetCancelledInstallationsFolderPathForVersion(definition.DataDir), "TestTool.tsep")));
+                Assert.False(File.Exists(Path.Combine(definition.PluginDir, "readme.txt")));
+                Assert.False(definition.Install(Path.Combine(definition.Root, "missing.tsep")));
+            }
+        }
+
+        [Fact]
+        public void PathVariablesResolveThroughOtherVariables()
+        {
+            var paths = new TepPathsHandler();
+            paths.AddPath("Root", new TepPath(@"C:\Root"));
+            paths.AddPath("Tools", new TepPath(@"%Root%\Tools"));
+
+            Assert.Equal(@"C:\Root\Tools\a.txt", paths.GetResolvedPath(@"%Tools%\a.txt"));
+            Assert.Null(paths.GetResolvedPath(@"%Missing%\a.txt"));
+
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("readme.txt", "read me");
+                definition.Write(@"<File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%Missing%""/>");
+                Assert.False(new TepPackager().ReadDefinitionFromXmlFile(definition.DefinitionPath));
+            }
+        }
+    }
+}
