@@ -537,7 +537,7 @@ namespace Tekla.Structures.ObreZa.Objects
                     upgradeCode, productName, remove, infoIcon, installedDate,
                     tsepPackagefilepath));
             }
-            return false;
+            return true;
         }
 
         #endregion Methods
