@@ -54,6 +54,61 @@ namespace Tests
         }
 
         [Fact]
+        public void InstallingALaterVersionReplacesTheFilesAndBacksUpThoseThatAskForIt()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("settings.txt", "old settings");
+                definition.AddSourceFile("readme.txt", "old read me");
+                definition.Write(@"<File Id=""Settings"" Source=""%SourceDir%\settings.txt"" Target=""%PluginDir%"" Backup=""yes""/>
+    <File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>");
+                Assert.True(definition.Package());
+                Assert.True(definition.Install(definition.PackagePath));
+
+                definition.AddSourceFile("settings.txt", "new settings");
+                definition.AddSourceFile("readme.txt", "new read me");
+                File.WriteAllText(definition.DefinitionPath, File.ReadAllText(definition.DefinitionPath).Replace("Version=\"1.0\"", "Version=\"1.1\""));
+                Assert.True(definition.Package());
+
+                Assert.True(definition.Install(definition.PackagePath));
+
+                Assert.Equal("new settings", File.ReadAllText(Path.Combine(definition.PluginDir, "settings.txt")));
+                Assert.Equal("new read me", File.ReadAllText(Path.Combine(definition.PluginDir, "readme.txt")));
+                Assert.Equal("old settings", File.ReadAllText(Path.Combine(definition.PluginDir, "settings.txt.bak")));
+                Assert.False(File.Exists(Path.Combine(definition.PluginDir, "readme.txt.bak")));
+            }
+        }
+
+        [Fact]
+        public void SharedFilesAreCountedOncePerInstall()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("sharedtool.exe", "not really a program");
+                definition.AddSourceFile("shared.dll", "not really a library");
+                definition.Write(@"<File Id=""Tool"" Source=""%SourceDir%\sharedtool.exe"" Target=""%PluginDir%"" Shared=""yes""/>
+    <File Id=""Library"" Source=""%SourceDir%\shared.dll"" Target=""%PluginDir%"" Shared=""yes""/>");
+                Assert.True(definition.Package());
+                var shared = new[] { "sharedtool.exe", "shared.dll" }.Select(file => Path.Combine(definition.PluginDir, file)).ToList();
+                try
+                {
+                    Assert.True(definition.Install(definition.PackagePath));
+
+                    foreach (var file in shared)
+                    {
+                        Assert.True(TepObjectUtilities.GetSharedFileCount(file, out var count));
+                        Assert.Equal(1, count);
+                    }
+                }
+                finally
+                {
+                    var none = 0;
+                    shared.ForEach(file => TepObjectUtilities.SetSharedFileCount(file, ref none));
+                }
+            }
+        }
+
+        [Fact]
         public void FilesForEnvironmentsThatAreNotInstalledAreSkipped()
         {
             using (var definition = new TestDefinition())

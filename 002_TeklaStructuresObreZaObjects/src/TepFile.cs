@@ -413,7 +413,15 @@ namespace Tekla.Structures.ObreZa.Objects
             }
 
             FileInfo targetInfo = new FileInfo(targetFilePath);
-            accessControl = targetInfo.GetAccessControl();
+            try
+            {
+                accessControl = targetInfo.GetAccessControl();
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // The platform has no file access rules to keep, as under Mono: go on with none.
+                accessControl = null;
+            }
             wasReadOnly = targetInfo.IsReadOnly;
             // The read-only flag is cleared before backup and delete, which could otherwise fail
             // on a read-only file. The original value is kept in wasReadOnly so it can be restored
@@ -421,7 +429,7 @@ namespace Tekla.Structures.ObreZa.Objects
             targetInfo.IsReadOnly = false;
             // Inheritance is turned off while the inherited rules are kept as explicit rules, so
             // the saved rules still apply when set on the new file elsewhere.
-            accessControl.SetAccessRuleProtection(true, true);
+            accessControl?.SetAccessRuleProtection(true, true);
             unpacker.BackupFileTracker.Add(backupFilePath, targetFilePath, accessControl);
 
             if (Backup && !FileUtilities.TryBackupTargetFile(targetFilePath, accessControl, wasReadOnly, out backedUpFileName))
@@ -526,10 +534,6 @@ namespace Tekla.Structures.ObreZa.Objects
                     return true;
                 }
                 AppConfigHelpers.NormalizeAppConfigForApplicationExe(targetFilePath, null, null);
-                if (Shared)
-                {
-                    unpacker.SharedFiles.Add(Path.Combine(targetFolder, fileName));
-                }
 
                 return true;
             }
