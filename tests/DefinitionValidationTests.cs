@@ -1,4 +1,6 @@
+using System.IO;
 using System.Xml;
+using Tekla.Structures.ObreZa.CommonUtilities;
 using Tekla.Structures.ObreZa.Objects;
 using Xunit;
 
@@ -61,7 +63,19 @@ namespace Tests
 
                 definition.Write(Readme);
                 Assert.True(new TepPackager().ReadDefinitionFromXmlFile(definition.DefinitionPath));
+
+                var packager = new TepPackager();
+                Assert.False(packager.ReadDefinitionFromXmlFile(Path.Combine(definition.Root, "missing.xml")));
+                Assert.False(packager.TryGetPackageFromCurrentDefinition(definition.PackagePath, null, false, false, new FileStatusWrapper(), out _));
             }
+        }
+
+        [Fact]
+        public void ComponentReferencesSkipOtherNodes()
+        {
+            var feature = new XmlDocument();
+            feature.LoadXml(@"<Feature><!-- the main part --><ComponentRef ReferenceId=""Main""/></Feature>");
+            Assert.Single(TepComponentRef.ReadComponentRefsFromXml(feature.DocumentElement.ChildNodes));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace Tests
         [Fact]
         public void InstalledVersionsAreReadAndFilteredForAPackage()
         {
-            var names = new[] { "TepTest2019", "TepTest2020", "TepTest2022", "TepTest2015", "TepTestNoExe" };
+            var names = new[] { "TepTest2019", "TepTest2020", "TepTest2022", "TepTest2015", "TepTestNoExe", "2020 TepTest", "2021 TepTest" };
             using (var definition = new TestDefinition())
             {
                 try
@@ -49,10 +49,13 @@ namespace Tests
                     AddInstallation(definition.Root, names[2], "2022.0", Path.Combine("nt", "bin"));
                     AddInstallation(definition.Root, names[3], "2015.0", Path.Combine("nt", "bin"));
                     AddInstallation(definition.Root, names[4], "2021.0", null);
+                    AddInstallation(definition.Root, names[5], "2022.0", Path.Combine("nt", "bin"));
+                    AddInstallation(definition.Root, names[6], "2016.0", Path.Combine("nt", "bin"));
 
                     var installed = TepObjectUtilities.GetInstalledTeklaVersionsCompatibleWithTep().Where(record => names.Contains(record.Name, StringComparer.OrdinalIgnoreCase)).ToList();
 
-                    Assert.Equal(new[] { "teptest2019", "teptest2020", "teptest2022" }, installed.Select(record => record.Name.ToLowerInvariant()).OrderBy(name => name));
+                    // Sorted by name.
+                    Assert.Equal(new[] { "2020 teptest", "2021 teptest", "teptest2019", "teptest2020", "teptest2022" }, installed.Select(record => record.Name.ToLowerInvariant()));
                     var record2020 = installed.Single(record => record.TeklaVersion == new TeklaVersion(2020, 0));
                     Assert.Equal(Path.Combine(definition.Root, "TepTest2020", "2020.0", "bin"), record2020.BinDirectory);
                     Assert.Equal(Path.Combine(definition.Root, "TepTest2020Data", "2020.0"), record2020.DataDirectory);

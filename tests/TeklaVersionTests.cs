@@ -8,6 +8,7 @@ namespace Tests
     {
         [Theory]
         [InlineData("2017 i", "2017.1")]
+        [InlineData("2016 1", "2016.1")]
         [InlineData("2017", "2017.0")]
         [InlineData("Work", "2099.1")]
         [InlineData("Next", "2099.1")]

@@ -58,23 +58,25 @@ namespace Tests
         {
             using (var definition = new TestDefinition())
             {
-                definition.AddSourceFile("settings.txt", "old settings");
+                definition.AddSourceFile("settings.txt", "old settings, longer");
                 definition.AddSourceFile("readme.txt", "old read me");
                 definition.Write(@"<File Id=""Settings"" Source=""%SourceDir%\settings.txt"" Target=""%PluginDir%"" Backup=""yes""/>
     <File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>");
                 Assert.True(definition.Package());
-                Assert.True(definition.Install(definition.PackagePath));
+                // Both installs extract into the same temp folder of the caller's.
+                var tempFolder = Path.Combine(definition.Root, "temp");
+                Assert.True(definition.Install(definition.PackagePath, tempFolder: tempFolder));
 
                 definition.AddSourceFile("settings.txt", "new settings");
                 definition.AddSourceFile("readme.txt", "new read me");
                 File.WriteAllText(definition.DefinitionPath, File.ReadAllText(definition.DefinitionPath).Replace("Version=\"1.0\"", "Version=\"1.1\""));
                 Assert.True(definition.Package());
 
-                Assert.True(definition.Install(definition.PackagePath));
+                Assert.True(definition.Install(definition.PackagePath, tempFolder: tempFolder));
 
                 Assert.Equal("new settings", File.ReadAllText(Path.Combine(definition.PluginDir, "settings.txt")));
                 Assert.Equal("new read me", File.ReadAllText(Path.Combine(definition.PluginDir, "readme.txt")));
-                Assert.Equal("old settings", File.ReadAllText(Path.Combine(definition.PluginDir, "settings.txt.bak")));
+                Assert.Equal("old settings, longer", File.ReadAllText(Path.Combine(definition.PluginDir, "settings.txt.bak")));
                 Assert.False(File.Exists(Path.Combine(definition.PluginDir, "readme.txt.bak")));
             }
         }
@@ -109,6 +111,58 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlyTheWildcardFilesThatAreInUseElsewhereAreShared()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile(Path.Combine("Macros", "First.cs"), "first");
+                definition.AddSourceFile(Path.Combine("Macros", "Sub", "Second.cs"), "second");
+                definition.Write(@"<File Id=""Macros"" Source=""%SourceDir%\Macros\*.cs"" Target=""%PluginDir%\Macros"" Recursive=""yes""/>");
+                Assert.True(definition.Package());
+                var first = Path.Combine(definition.PluginDir, "Macros", "First.cs");
+                var second = Path.Combine(definition.PluginDir, "Macros", "Sub", "Second.cs");
+                var inUse = 1;
+                TepObjectUtilities.SetSharedFileCount(first, ref inUse);
+                try
+                {
+                    Assert.True(definition.Install(definition.PackagePath));
+
+                    Assert.True(TepObjectUtilities.GetSharedFileCount(first, out var count));
+                    Assert.Equal(2, count);
+                    Assert.True(TepObjectUtilities.GetSharedFileCount(second, out count));
+                    Assert.Equal(0, count);
+                }
+                finally
+                {
+                    var none = 0;
+                    TepObjectUtilities.SetSharedFileCount(first, ref none);
+                    TepObjectUtilities.SetSharedFileCount(second, ref none);
+                }
+            }
+        }
+
+        [Fact]
+        public void EveryComponentIsInstalledWhenOneFails()
+        {
+            using (var definition = new TestDefinition())
+            {
+                definition.AddSourceFile("readme.txt", "read me");
+                definition.Write(@"<File Id=""Blocked"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%\Blocked""/>", extra: @"<Component Id=""Second"" Guid=""1c2d3e4f-5a6b-4c7d-8e9f-0a1b2c3d4e5f"">
+    <File Id=""Readme"" Source=""%SourceDir%\readme.txt"" Target=""%PluginDir%""/>
+  </Component>");
+                File.WriteAllText(definition.DefinitionPath, File.ReadAllText(definition.DefinitionPath).Replace(@"<ComponentRef ReferenceId=""Main""/>", @"<ComponentRef ReferenceId=""Main""/><ComponentRef ReferenceId=""Second""/>"));
+                Assert.True(definition.Package());
+                // A file where the first component's target folder should be makes it fail.
+                Directory.CreateDirectory(definition.PluginDir);
+                File.WriteAllText(Path.Combine(definition.PluginDir, "Blocked"), string.Empty);
+
+                Assert.False(definition.Install(definition.PackagePath));
+
+                Assert.True(File.Exists(Path.Combine(definition.PluginDir, "readme.txt")));
+            }
+        }
+
+        [Fact]
         public void FilesForEnvironmentsThatAreNotInstalledAreSkipped()
         {
             using (var definition = new TestDefinition())
@@ -131,6 +185,11 @@ namespace Tests
                 Assert.False(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "usa", "tools")));
                 Assert.False(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "common")));
                 Assert.True(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "uk")));
+
+                Directory.CreateDirectory(Path.Combine(environments, "uk"));
+                File.WriteAllText(Path.Combine(environments, "uk", "env_uk.ini"), "");
+                tracker.Refresh();
+                Assert.False(tracker.TargetFolderIsInMissingEnvironment(Path.Combine(environments, "uk")));
             }
         }
 
@@ -164,6 +223,9 @@ namespace Tests
 
             Assert.Equal(@"C:\Root\Tools\a.txt", paths.GetResolvedPath(@"%Tools%\a.txt"));
             Assert.Null(paths.GetResolvedPath(@"%Missing%\a.txt"));
+            paths.AddPath("Loop", new TepPath(@"%Back%\Loop"));
+            paths.AddPath("Back", new TepPath(@"%Loop%\Back"));
+            Assert.Null(paths.GetResolvedPath(@"%Loop%\a.txt"));
 
             using (var definition = new TestDefinition())
             {

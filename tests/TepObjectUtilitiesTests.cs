@@ -59,7 +59,7 @@ namespace Tests
 
                 var read = messages.GetAllMessages();
                 Assert.Equal(2, read.Count);
-                Assert.Contains("First line", read);
+                Assert.Contains("First line\nsecond line", read);
                 Assert.Contains(read, message => string.Equals(message, "Same message", StringComparison.OrdinalIgnoreCase));
                 Assert.Empty(Directory.GetFiles(TepObjectUtilities.GetSavedMessagesPathForVersion(definition.DataDir)));
                 Assert.Null(messages.GetAllMessages());

@@ -74,9 +74,9 @@ namespace Tests
         }
 
         /// <summary>Installs a package as the host does.</summary>
-        public bool Install(string packagePath, string version = "2019.0")
+        public bool Install(string packagePath, string version = "2019.0", string tempFolder = null)
         {
-            var installer = new TepInstaller(new TeklaVersion(version), DataDir, Path.Combine(Root, "bin"), new EnvironmentsTracker(DataDir));
+            var installer = new TepInstaller(new TeklaVersion(version), DataDir, Path.Combine(Root, "bin"), new EnvironmentsTracker(DataDir), tempFolder);
             return installer.PackageFileExists(packagePath) && installer.OpenPackageAndInstallFiles(false);
         }
 

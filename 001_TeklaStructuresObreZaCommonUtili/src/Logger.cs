@@ -37,6 +37,8 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
 
         private static ILogger instance;
 
+        private static readonly object InstanceLock = new object();
+
         private Queue<Log> logQueue;
 
         private bool errorState = false;
@@ -52,19 +54,22 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
         }
 
         /// <summary>
-        /// The lazy creation has no lock, so two threads calling it at the same time the first time
-        /// can each build an instance. The setter lets callers swap in another ILogger.
+        /// The lazy creation takes a lock, so two threads calling it at the same time the first
+        /// time share one instance. The setter lets callers swap in another ILogger.
         /// </summary>
         public static ILogger Instance
         {
             get
             {
-                if (instance == null)
+                lock (InstanceLock)
                 {
-                    instance = new Logger { logQueue = new Queue<Log>(), errorState = false };
-                }
+                    if (instance == null)
+                    {
+                        instance = new Logger { logQueue = new Queue<Log>(), errorState = false };
+                    }
 
-                return instance;
+                    return instance;
+                }
             }
 
             set => instance = value;
@@ -285,9 +290,12 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
         public void ShowLog()
         {
             this.FlushLog();
-            // logPath is set only by a successful TryFlushLog, so it can still be null if nothing
-            // was ever written.
-            Process.Start(this.logPath);
+            // logPath is set only by a successful TryFlushLog, so while nothing was ever written
+            // there is no log to open.
+            if (!string.IsNullOrEmpty(this.logPath))
+            {
+                Process.Start(this.logPath);
+            }
         }
 
         /// <summary>
@@ -454,11 +462,12 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                 // Must dispose of objects correctly even if there are exceptions, by using "using {}" code patterns.
                 using (var fs = File.Open(this.logPath, FileMode.Append, FileAccess.Write, FileShare.Read))
                 {
-                    using (var log = new StreamWriter(fs))
+                    using (var log = new StreamWriter(fs) { AutoFlush = true })
                     {
                         log.WriteLine("{0}\t{1}", logEntry.LogTime, logEntry.Message);
-                        // Each entry is removed only after its line is written, so if a write
-                        // fails, the entries still queued are kept for a retry.
+                        // AutoFlush sends each line to the file as it is written, and each entry is
+                        // removed only after that, so if a write fails, the entries still queued
+                        // are kept for a retry.
                         this.logQueue.Dequeue();
                         while (this.logQueue.Count > 0)
                         {
@@ -483,8 +492,8 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
             {
                 this.Message = message;
                 this.LogDate = GetLogDate();
-                // A 12-hour clock with AM/PM, for example "03:04:05.123 PM".
-                this.LogTime = DateTime.Now.ToString("hh:mm:ss.fff tt");
+                // A 12-hour clock with AM/PM, for example "03:04:05.123 PM", in every culture.
+                this.LogTime = DateTime.Now.ToString("hh:mm:ss.fff tt", CultureInfo.InvariantCulture);
             }
 
             public string Message { get; private set; }

@@ -23,7 +23,7 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                 Version assemblyVersion = Assembly.GetCallingAssembly().GetName().Version;
                 string teklaRegistryVersionKey = GetRegistryVersionKeyName(assemblyVersion);
 
-                var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+                using var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
 
                 // Versions below 2019 use the key without a space, for example
                 // "...\TeklaStructures\2018i\Settings". Later versions use "...\Tekla
@@ -43,10 +43,13 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                     }
                 }
 
-                var result = rk_SubKey.GetValue("Culture");
-                // Falls back to en-US if the key is missing, the value is absent, or an exception
-                // is thrown.
-                return result != null ? result.ToString() : "en-US";
+                using (rk_SubKey)
+                {
+                    var result = rk_SubKey.GetValue("Culture");
+                    // Falls back to en-US if the key is missing, the value is absent, or an
+                    // exception is thrown.
+                    return result != null ? result.ToString() : "en-US";
+                }
             }
             catch (Exception ex)
             {
@@ -68,8 +71,8 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                 // so they ignore the pre-2019 naming.
                 string teklaRegistryVersionKey = GetRegistryVersionKeyNameWithBuildInfo(assemblyVersion, isDailyBuild);
 
-                var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                var rk_SubKey = rkRoot.OpenSubKey(currentUserRegistryPath2019AndNewer + teklaRegistryVersionKey + "\\Settings");
+                using var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+                using var rk_SubKey = rkRoot.OpenSubKey(currentUserRegistryPath2019AndNewer + teklaRegistryVersionKey + "\\Settings");
 
                 if (rk_SubKey != null)
                 {
@@ -97,8 +100,8 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                 Version assemblyVersion = Assembly.GetCallingAssembly().GetName().Version;
                 string teklaRegistryVersionKey = GetRegistryVersionKeyNameWithBuildInfo(assemblyVersion, isDailyBuild);
 
-                var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-                var rk_SubKey = rkRoot.OpenSubKey(currentUserRegistryPath2019AndNewer + teklaRegistryVersionKey + "\\Settings");
+                using var rkRoot = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+                using var rk_SubKey = rkRoot.OpenSubKey(currentUserRegistryPath2019AndNewer + teklaRegistryVersionKey + "\\Settings");
 
                 var result = rk_SubKey?.GetValue("AccountTeklaCom.EndpointUrl");
                 endpointUrl = result != null ? result.ToString() : "";

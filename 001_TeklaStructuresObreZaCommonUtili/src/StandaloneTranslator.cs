@@ -96,12 +96,11 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
                 return originalText;
             }
 
-            // The prefix check uses the untrimmed text but the trimmed value is discarded when
-            // adding a prefix, so surrounding spaces can keep a key from matching.
+            // Surrounding spaces are trimmed before the prefix is checked and added.
             var stringToLookUp = originalText.Trim();
-            if (!originalText.StartsWith("ObreZa."))
+            if (!stringToLookUp.StartsWith("ObreZa."))
             {
-                stringToLookUp = "ObreZa." + originalText;
+                stringToLookUp = "ObreZa." + stringToLookUp;
             }
 
             var translated = Translate(stringToLookUp);

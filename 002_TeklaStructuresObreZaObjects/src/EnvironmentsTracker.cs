@@ -38,11 +38,12 @@ namespace Tekla.Structures.ObreZa.Objects
         }
 
         /// <summary>
-        /// Entries are only ever added to the missing set here, never cleared, so a second call
-        /// keeps earlier entries and paths already removed through RegisterAllowedPath come back.
+        /// The missing set is built anew from the folders on disk, so paths removed through
+        /// RegisterAllowedPath come back while their environment is still not installed.
         /// </summary>
         public void Refresh()
         {
+            this.missingEnvironmentPaths.Clear();
             List<string> installedEnvironmentPaths = new List<string>();
 
             string environmentsDir = new DirectoryInfo(Path.Combine(this.dataDir, "Environments")).FullName;

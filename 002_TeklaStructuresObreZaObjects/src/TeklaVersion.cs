@@ -66,6 +66,9 @@ namespace Tekla.Structures.ObreZa
                 }
             }
 
+            // The space form "major minor", for example "2016 0", becomes "2016.0".
+            versionStringToParse = versionStringToParse.Replace(' ', '.');
+
             // An empty string passes All, so an input that was only "Release Candidate..." trimmed
             // down would become ".0" and throw here.
             if (versionStringToParse.All(Char.IsDigit)) //string is only a number - the input could be something like 2016 or 2099 - must turn it into '2016.0' or '2099.0' for Version to parse it
@@ -105,7 +108,8 @@ namespace Tekla.Structures.ObreZa
             versionObject = null;
             if (string.IsNullOrWhiteSpace(stringToParse))
             {
-                throw new ArgumentNullException(Logger.Instance.WriteNullParameterErrorMessage("TeklaVersion", "TryParse", "stringToParse", true));
+                Logger.Instance.WriteNullParameterErrorMessage("TeklaVersion", "TryParse", "stringToParse", true);
+                return false;
             }
             string trimmedStringToParse = stringToParse.Trim();
             // Unlike the constructor, this does not map "Work", "Next" or "Release Candidate", so

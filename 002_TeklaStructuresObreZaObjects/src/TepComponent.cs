@@ -197,9 +197,17 @@ namespace Tekla.Structures.ObreZa.Objects
                 tepDefinition.IsValidForInstalling = false;
                 return;
             }
-            // Dictionary.Add throws on a duplicate shortcut id, unlike the file and folder
-            // collections, which return false.
-            tepDefinition.ShortcutDictionary.Add(programShortcut.ObjectId, programShortcut);
+            // A duplicate shortcut id marks the definition as not installable, as the file and
+            // folder collections do, but the reference is still added.
+            if (tepDefinition.ShortcutDictionary.ContainsKey(programShortcut.ObjectId))
+            {
+                Logger.Instance.WriteErrorMessageToLog("Error - Shortcut Id is duplicated:", programShortcut.ObjectId);
+                tepDefinition.IsValidForInstalling = false;
+            }
+            else
+            {
+                tepDefinition.ShortcutDictionary.Add(programShortcut.ObjectId, programShortcut);
+            }
 
             // create a programshortcutref and add it to our list.
             var newComponent = new TepProgramShortcutRef(programShortcut.ObjectId);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using Tekla.Structures.ObreZa.CommonUtilities;
 
@@ -20,10 +21,10 @@ namespace Tekla.Structures.ObreZa.Objects
 
             var newComponentList = new List<TepComponentRef>();
 
-            foreach (XmlElement xmlElement in xmlNodes)
+            foreach (XmlElement xmlElement in xmlNodes.OfType<XmlElement>())
             {
-                // Entries that are not ComponentRef elements, or that have no attributes or no
-                // ReferenceId, are skipped without any error.
+                // Nodes that are not ComponentRef elements, such as comments, or that have no
+                // attributes or no ReferenceId, are skipped without any error.
                 if (xmlElement != null && xmlElement.Name == "ComponentRef" && xmlElement.HasAttributes)
                 {
                     var componentRefObject = CreateFromXmlElement(xmlElement);

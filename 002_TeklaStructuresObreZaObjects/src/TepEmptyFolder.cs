@@ -77,12 +77,13 @@ namespace Tekla.Structures.ObreZa.Objects
 					return false;
 				}
 
-				// This check only logs a message and does not return, so the folder is still
-				// created or recorded below even inside an environment that was not installed.
+				// A folder inside an environment that was not installed is skipped, as files are,
+				// and that counts as success.
 				if (unpacker.EnvironmentsTracker.TargetFolderIsInMissingEnvironment(resolvedTargetFolderPath))
 				{
 					Logger.Instance.WriteMessageToLog(string.Format("Skipping installation of folder: {0} as this is a path inside an environment that has not been installed.", resolvedTargetFolderPath));
 					Logger.Instance.WriteBlankLine();
+					return true;
 				}
 
 				if (Directory.Exists(resolvedTargetFolderPath))

@@ -103,9 +103,9 @@ namespace Tekla.Structures.ObreZa.Objects
 				// as a failure.
 				if (unpacker.InstallationDefinition.ComponentDictionary.TryGetComponent(component.ReferencedObjectId, out foundComponent))
 				{
-					// The short-circuit means that after the first failure, later components are
-					// no longer installed, though the loop keeps running.
-					allComponentsInstallSuccess = allComponentsInstallSuccess && foundComponent.Install(unpacker);
+					// &= installs every component even after one fails, and the result is true only
+					// if all succeed.
+					allComponentsInstallSuccess &= foundComponent.Install(unpacker);
 				}
 			}
 

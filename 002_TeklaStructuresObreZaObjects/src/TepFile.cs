@@ -482,9 +482,10 @@ namespace Tekla.Structures.ObreZa.Objects
                 Logger.Instance.WriteMessageToLog("Installing file: " + targetFilePath);
 
                 int numInstalledFilesAlready;
-                // Once any install count exists for the target, the file becomes shared even if
-                // the definition says it is not. Shared is never cleared here.
-                Shared = TepObjectUtilities.GetSharedFileCount(targetFilePath, out numInstalledFilesAlready) &&
+                // Once any install count exists for the target, this file is shared even if the
+                // definition says it is not. The definition's own Shared value is left as it is,
+                // so later files of a wildcard entry are not made shared by this one.
+                bool shared = TepObjectUtilities.GetSharedFileCount(targetFilePath, out numInstalledFilesAlready) &&
                                                                                       numInstalledFilesAlready >= 1 || Shared;
 
                 bool backupExists = File.Exists(targetFilePath);
@@ -518,12 +519,12 @@ namespace Tekla.Structures.ObreZa.Objects
                 if (!(CreateRollbackAndBackupCopyOfTargetFile(unpacker,targetFilePath, sourceFile, ref accessControl,
                                                               ref wasReadOnly, ref backedUpFileName) &&
                       InstallFileFromPackage(unpacker,sourceFile, targetFolder, targetFilePath, wasReadOnly,
-                                             accessControl, backedUpFileName, Shared)))
+                                             accessControl, backedUpFileName, shared)))
                 {
                     return false;
                 }
 
-                if (Shared)
+                if (shared)
                 {
                     unpacker.SharedFiles.Add(targetFilePath);
                 }

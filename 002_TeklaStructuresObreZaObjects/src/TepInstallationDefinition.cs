@@ -235,7 +235,10 @@ namespace Tekla.Structures.ObreZa.Objects
 
                 // The part stream is copied into memory so the document is loaded from a seekable
                 // stream that does not depend on the package part staying open.
-                FileUtilities.CopyStream(package.GetPart(compatibleManifestUri).GetStream(), manifestStream);
+                using (var partStream = package.GetPart(compatibleManifestUri).GetStream())
+                {
+                    FileUtilities.CopyStream(partStream, manifestStream);
+                }
                 // The copy leaves the position at the end; without rewinding, the xml load would
                 // see an empty stream and throw.
                 manifestStream.Seek(0, SeekOrigin.Begin);
@@ -708,9 +711,8 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             var nodeList = tepNode.SelectNodes("Feature");
 
-            // SelectNodes does not return null for a missing element, so a file with no Feature
-            // elements gives an empty list and no error here.
-            if (nodeList == null)
+            // SelectNodes gives an empty list, not null, for a file with no Feature elements.
+            if (nodeList == null || nodeList.Count == 0)
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - unable to find any features in xml file - there must be at least one.");
                 this.IsValidForInstalling = false;
@@ -759,7 +761,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 }
 
                 TepProgramShortcut shortcut = TepProgramShortcut.CreateFromXmlElement(node);
-                if (shortcut != null && shortcut.IsValid())
+                if (shortcut != null && shortcut.IsValid() && !this.ShortcutDictionary.ContainsKey(shortcut.ObjectId))
                 {
                     // add id to dictionary
                     this.ShortcutDictionary.Add((string)shortcut.ObjectId, shortcut);

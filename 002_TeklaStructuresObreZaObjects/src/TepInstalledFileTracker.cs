@@ -81,7 +81,7 @@ namespace Tekla.Structures.ObreZa.Objects
         /// Writes the file then folder lists in the xml format needed for the uninstallation process to read.
         /// </summary>
         /// <param name="filePath">The path to write the file to.</param>
-        /// <returns>Always true; write errors are logged.</returns>
+        /// <returns>True if the record was written; write errors are logged and return false.</returns>
         public bool WriteUninstallRecordToXmlFile(string filePath)
         {
             Logger.Instance.WriteMessageToLog("Writing installed file list to:", filePath);
@@ -89,8 +89,8 @@ namespace Tekla.Structures.ObreZa.Objects
             try
             {
                 var settings = new XmlWriterSettings { Indent = true };
-                // An existing file at the path is overwritten; any failure is logged, and the
-                // method still returns true.
+                // An existing file at the path is overwritten; any failure is logged and returns
+                // false.
                 using (var writer = XmlWriter.Create(filePath, settings))
                 {
                     writer.WriteStartDocument();
@@ -99,9 +99,8 @@ namespace Tekla.Structures.ObreZa.Objects
                     // Store the date and time this TEP was installed - used for sorting when presenting the Visual Studio package install uninstall window.
                     writer.WriteAttributeString("InstalledDate", DateTime.SpecifyKind(DateTime.UtcNow, DateTimeKind.Utc).ToString("O"));
                     this.Product.WriteXmlRecord(writer);
-                    // The root element is closed right after the product data, so InstalledFiles
-                    // and InstalledFolders are written at top level; the reader of this record
-                    // must expect that layout.
+                    // This closes the Product element, which WriteXmlRecord leaves open, so
+                    // InstalledFiles and InstalledFolders are written inside the root after it.
                     writer.WriteEndElement();
 
                     writer.WriteStartElement("InstalledFiles");
@@ -125,6 +124,7 @@ namespace Tekla.Structures.ObreZa.Objects
             {
                 Logger.Instance.WriteExceptionToLog(ex);
                 Logger.Instance.WriteErrorMessageToLog("Error writing uninstall log data for files.");
+                return false;
             }
 
             return true;

@@ -247,10 +247,11 @@ namespace Tekla.Structures.ObreZa.Objects
 
             catch (Exception exception)
             {
-                // An exception stops the scan of the remaining versions. Records gathered before
-                // it stay in PackageRecords.
+                // An exception stops the scan of the remaining versions and fails it. Records
+                // gathered before it stay in PackageRecords.
                 Logger.Instance.WriteExceptionToLog(exception);
                 Logger.Instance.WriteErrorMessageToLog("Error when trying to get installed file record.");
+                toRetNoIssues = false;
             }
 
             return toRetNoIssues;

@@ -219,9 +219,8 @@ namespace Tekla.Structures.ObreZa.Objects
 
                 using (var packageStream = packagePart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
-                    // OpenWrite doesn't truncate. Files written here rely on CreateCleanFolder
-                    // having emptied the default temp folder first.
-                    using (var destinationStream = System.IO.File.OpenWrite(outputPath))
+                    // Create truncates, so a file left in a reused temp folder is replaced whole.
+                    using (var destinationStream = System.IO.File.Create(outputPath))
                     {
                         packageStream.CopyTo(destinationStream);
                     }
@@ -310,9 +309,9 @@ namespace Tekla.Structures.ObreZa.Objects
             foreach (var keyValuePair in InstallationDefinition.FeatureDictionary)
             {
                 var tepFeature = keyValuePair.Value;
-                // Short-circuit evaluation means features after the first failure are not
-                // installed.
-                installationResult = installationResult && tepFeature.Install(this);
+                // &= installs every feature even after one fails, and the result is true only if
+                // all succeed.
+                installationResult &= tepFeature.Install(this);
             }
 
             return installationResult;

@@ -112,9 +112,8 @@ namespace Tekla.Structures.ObreZa.Objects
                 return 0;
             }
 
-            // Lowercasing gives ids that differ only in case the same hash. This keeps hashing in
-            // line with the case-insensitive Equals for typical text.
-            return this.idString.ToLower().GetHashCode();
+            // The same comparer as Equals, so ids that Equals deems equal get the same hash.
+            return System.StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.idString);
         }
         /// <summary>
         /// Overriding the tostring method

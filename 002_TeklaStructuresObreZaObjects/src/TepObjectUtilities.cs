@@ -144,7 +144,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 AddTsInstallationsInRegistryView(registryView, versionList);
             }
 
-            versionList.Sort((a, b) => string.Compare(a.Name, (string)b.TeklaVersion, StringComparison.CurrentCulture));
+            versionList.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.CurrentCulture));
             return versionList;
         }
 
@@ -363,9 +363,8 @@ namespace Tekla.Structures.ObreZa.Objects
                 return null;
             }
 
-            // The suffix test ignores case but this search is ordinal. A path ending in "\HELP"
-            // passes the first check and then returns null here.
-            var helpIndex = tidyHelpLocation.LastIndexOf(@"\help", StringComparison.Ordinal);
+            // The search ignores case as the suffix test does, so a path ending in "\HELP" is found.
+            var helpIndex = tidyHelpLocation.LastIndexOf(@"\help", StringComparison.OrdinalIgnoreCase);
             if (helpIndex == -1)
             {
                 return null;
@@ -421,6 +420,10 @@ namespace Tekla.Structures.ObreZa.Objects
                         return SetSharedFileCount(filePath, ref count);
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
             catch (Exception ex)
             {
@@ -441,7 +444,7 @@ namespace Tekla.Structures.ObreZa.Objects
             count = 0;
             try
             {
-                var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
+                using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
                 if (key == null)
                 {
                     return true; // Key doesn't exist, all the files in this key are available to be overwritten.
@@ -475,7 +478,7 @@ namespace Tekla.Structures.ObreZa.Objects
             var registryKeyPath = NormalisePath(sharedFilePath);
             try
             {
-                var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
+                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
                 if (key == null)
                 {
                     return false;
@@ -659,10 +662,10 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             try
             {
-                var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
+                using var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
                 foreach (var registrySoftwareKeyPath in new[] { @"SOFTWARE\\Brimeto\\Tekla Structures\\", @"SOFTWARE\\Tekla\\Structures\\" })
                 {
-                    var key = localKey.OpenSubKey(registrySoftwareKeyPath);
+                    using var key = localKey.OpenSubKey(registrySoftwareKeyPath);
                     if (key == null)
                     {
                         continue;
@@ -683,7 +686,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private static void AddVersionRecordForInstallation(RegistryKey localKey, string versionLongName, ICollection<InstalledTeklaVersionRecord> versionList)
         {
-            var setupKey = localKey.OpenSubKey(versionLongName + @"\\setup");
+            using var setupKey = localKey.OpenSubKey(versionLongName + @"\\setup");
             if (setupKey == null)
             {
                 return;

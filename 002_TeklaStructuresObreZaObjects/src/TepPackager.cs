@@ -29,11 +29,11 @@ namespace Tekla.Structures.ObreZa.Objects
         public bool ReadDefinitionFromXmlFile(string filePath)
         {
             this.tepDefinitionXmlFilePath = filePath;
+            // A missing file leaves no definition, so one from an earlier read is not kept.
+            this.InstallationDefinition = null;
             if (File.Exists(filePath))
             {
                 Logger.Instance.WriteMessageToLog("Reading installation definition from:", filePath);
-                // If the file is missing, the definition left over from an earlier read is kept
-                // and judged below.
                 this.InstallationDefinition = new TepInstallationDefinition(filePath, new TeklaVersion("5.0"), @"l:\teklastructures\teptest");
             }
 
@@ -71,6 +71,12 @@ namespace Tekla.Structures.ObreZa.Objects
             // An explicit output path wins; otherwise the definition supplies one and applies the
             // version suffix itself.
             packageFilePath = filePath;
+            if (InstallationDefinition == null)
+            {
+                Logger.Instance.WriteErrorMessageToLog("Error - No installation definition loaded.");
+                return false;
+            }
+
             if (newProductVersion != null)
             {
                 // The override changes the loaded definition, so it affects every later call on
@@ -117,12 +123,6 @@ namespace Tekla.Structures.ObreZa.Objects
             }
 
             Logger.Instance.WriteMessageToLog("Attempting to create installation package file:", packageFilePath);
-
-            if (InstallationDefinition == null)
-            {
-                Logger.Instance.WriteErrorMessageToLog("Error - No installation definition loaded.");
-                return false;
-            }
 
             try
             {

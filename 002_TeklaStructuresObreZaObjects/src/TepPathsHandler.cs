@@ -163,6 +163,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // than one spanning both.
             var pathVariableRegex = new Regex("%.*?%");
             var isSkipLoopConditionMet = true;
+            var passCount = 0;
 
             // Loop over possible path variables, replacing them with their values.
             // The loop ends once there are no path variables to replace in the current path.
@@ -172,8 +173,15 @@ namespace Tekla.Structures.ObreZa.Objects
                 var matches = pathVariableRegex.Matches(workingPath);
                 // Resolution repeats while any %...% token remains, so a value may itself contain
                 // %KEY% tokens; e.g. A="%B%\x", B="C:\d" turns "%A%\y" into "%B%\x\y" and then
-                // "C:\d\x\y". A key whose value leads back to itself never ends the loop.
+                // "C:\d\x\y". A chain of keys takes at most one pass a key, so a pass beyond that
+                // means a key whose value leads back to itself, and the path is unresolvable.
                 isSkipLoopConditionMet = matches.Count > 0;
+                if (isSkipLoopConditionMet && passCount++ > this.pathDictionary.Count)
+                {
+                    Logger.Instance.WriteErrorMessageToLog("Error - A path variable leads back to itself in path:", pathWithVariables);
+                    return null;
+                }
+
                 foreach (var match in matches)
                 {
                     var pathVariable = match.ToString().TrimStart('%').TrimEnd('%');

@@ -434,7 +434,7 @@ namespace Tekla.Structures.ObreZa.Objects
 				Logger.Instance.WriteBlankLine();
 				return false;
 			}
-			if (IsWithinRange(ProductVersion.Major, 0, 254) && IsWithinRange(ProductVersion.Minor, 0, 254) && ProductVersion.Build < 0 && ProductVersion.Revision < 0 && (ProductVersion.Major != 0 || ProductVersion.Minor != 0))
+			if (IsWithinRange(ProductVersion.Major, 0, 255) && IsWithinRange(ProductVersion.Minor, 0, 255) && ProductVersion.Build < 0 && ProductVersion.Revision < 0 && (ProductVersion.Major != 0 || ProductVersion.Minor != 0))
 			{
 				Logger.Instance.WriteMessageToLog($"Successfully validated the Product's Version setting of {ProductVersion}, it is correctly set up for building the package.");
 				Logger.Instance.WriteBlankLine();
@@ -479,8 +479,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			if (Type == ProductTypeEnum.Undefined && warnOnlyOnNoType)
 			{
 				System.Collections.Generic.List<ProductTypeEnum> validTypeValues3 = ((ProductTypeEnum[])System.Enum.GetValues(typeof(ProductTypeEnum))).ToList();
-				// Only the first enum value is dropped here, so this warning lists one more value
-				// than the error messages above.
+				validTypeValues3.RemoveAt(1);
 				validTypeValues3.RemoveAt(0);
 				Logger.Instance.WriteMessageToLog("Warning - This package does not have the Product Type value defined within the Product data of the TSEP definition file.");
 				Logger.Instance.WriteMessageToLog("Valid Type values are: " + string.Join(" or ", validTypeValues3));

@@ -72,8 +72,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
 				foreach (var filePath in messageFiles)
 				{
-					// Only the first line of each file is kept, so multi-line messages are cut
-					// short.
+					// The whole file is the message, so multi-line messages are kept whole.
 					if (!string.IsNullOrEmpty(GetMessageFromFile(filePath)))
 					{
 						messageList.Add(GetMessageFromFile(filePath));
@@ -110,7 +109,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				using (var sr = new StreamReader(filePath))
 				{
-					return sr.ReadLine();
+					return sr.ReadToEnd();
 				}
 			}
 			catch (Exception e)

@@ -102,9 +102,9 @@ namespace Tekla.Structures.ObreZa.Objects
 					uninstallSuccess &= installedFileDeleted;
 				}
 
-				// An executable's ".exe.config" is removed whenever the executable still exists,
-				// even if the executable itself was kept as shared.
-				if (Path.GetExtension(installedFilePath)
+				// An executable's ".exe.config" is removed only with the executable, so an
+				// executable kept as shared keeps its config.
+				if (installedFileDeleted && Path.GetExtension(installedFilePath)
 					.Equals(ExeFileExtension, StringComparison.InvariantCultureIgnoreCase))
 				{
 					var configFileName = installedFilePath + ConfigFileExtension;
