@@ -231,7 +231,7 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
             {
                 // Stack trace and message are written as separate entries, followed by a blank
                 // line to separate exceptions.
-                Log logEntry = new Log("Exception thrown of type: " + ex.GetType()?.ToString());
+                Log logEntry = new Log("Exception thrown of type: " + ex.GetType());
                 this.logQueue.Enqueue(logEntry);
 
                 logEntry = new Log(ex.StackTrace);
@@ -392,8 +392,8 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
 
             try
             {
-                var todaysLogPath = Path.Combine(this.logDir, GetLogDate() + "_" + "TSEP.log");
-                var yesterdaysLogPath = Path.Combine(this.logDir, GetLogDate(-1) + "_" + "TSEP.log");
+                var todaysLogPath = Path.Combine(this.logDir, GetLogDate() + "_" + LogFile);
+                var yesterdaysLogPath = Path.Combine(this.logDir, GetLogDate(-1) + "_" + LogFile);
 
                 var logFiles = Directory.GetFiles(this.logDir, LogFileSearchPattern);
                 foreach (var eachFile in logFiles)

@@ -187,14 +187,12 @@ namespace Tekla.Structures.ObreZa.CommonUtilities
             // this quadratic in the number of entries.
             var keys = resource.Keys.Cast<string>().ToList();
             var values = resource.Values.Cast<string>().ToList();
-            var translationDictionary = keys.ToDictionary(x => x, x => values[keys.IndexOf(x)]);
-            return translationDictionary;
+            return keys.ToDictionary(x => x, x => values[keys.IndexOf(x)]);
         }
 
         private static Uri GetResourceUri(Assembly assembly, DictionaryEntry resource)
         {
-            var resourceUri = new Uri("/" + assembly.GetName().Name + ";component/" + resource.Key.ToString().Replace(".baml", ".xaml"), UriKind.Relative);
-            return resourceUri;
+            return new Uri("/" + assembly.GetName().Name + ";component/" + resource.Key.ToString().Replace(".baml", ".xaml"), UriKind.Relative);
         }
 
         private void PopulateTranslationDictionaries()
