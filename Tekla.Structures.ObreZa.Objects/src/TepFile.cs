@@ -653,8 +653,8 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             Logger.Instance.WriteBlankLine();
             Logger.Instance.WriteErrorMessageToLog(string.Format("Error - Unable to package environment ini file: {0} as the Product's '{1}' attribute is set to false or is defaulting to false.",
-                                                                 filePath, "InitializeEnvironment"));
-            Logger.Instance.WriteMessageToLog(string.Format("To fix this problem add: '{0}=\"true\"' to the 'Product' attributes of the TSEP definition file.", "InitializeEnvironment"));
+                                                                 filePath, TepProduct.InitializeEnvironmentAttributeName));
+            Logger.Instance.WriteMessageToLog(string.Format("To fix this problem add: '{0}=\"true\"' to the 'Product' attributes of the TSEP definition file.", TepProduct.InitializeEnvironmentAttributeName));
             Logger.Instance.WriteMessageToLog("This will ensure that this package will install before others in the queue, as content is only installed");
             Logger.Instance.WriteMessageToLog("to environments if the environment ini file is already installed or is contained in the package.");
             Logger.Instance.WriteBlankLine();

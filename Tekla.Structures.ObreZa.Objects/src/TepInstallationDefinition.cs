@@ -224,7 +224,7 @@ namespace Tekla.Structures.ObreZa.Objects
             {
                 // The part name is run through the package's compatible-URI helper, since part
                 // lookups fail for a name that is not in the form the package stores.
-                var compatibleManifestUri = TepPath.CreateCompatiblePartUri(new Uri("Manifest.xml", UriKind.Relative));
+                var compatibleManifestUri = TepPath.CreateCompatiblePartUri(new Uri(TepObjectConstants.ManifestFileName, UriKind.Relative));
                 // A missing manifest returns null rather than throwing, so callers can treat a
                 // package without one the same as an invalid one.
                 if (!package.PartExists(compatibleManifestUri))
@@ -271,7 +271,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // Malformed xml throws from here; it is not turned into a false result.
             doc.Load(inputStream);
 
-            var tepnode = doc.SelectSingleNode("TEP");
+            var tepnode = doc.SelectSingleNode(TepObjectConstants.TepNodeLabelInXmlFile);
 
             // A missing TEP root or an unsupported version stops reading before any other element,
             // since later checks depend on FileVersion being set.

@@ -349,7 +349,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private static BitmapImage GetIconFromUninstallFolder(string subfolder)
         {
-            string imageFilePath = Path.Combine(subfolder, "Icon.png");
+            string imageFilePath = Path.Combine(subfolder, TepObjectConstants.IconFileName);
 
             try
             {
@@ -389,7 +389,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // DateTime(0) equals DateTime.MinValue, the same value returned for
             // getMinimumProductData, so every "date unknown" case looks alike to callers.
             DateTime dt = new DateTime(0);
-            string recordFilepath = Path.Combine(subFolder, "UninstallRecord", "InstalledFiles.xml");
+            string recordFilepath = Path.Combine(subFolder, TepObjectConstants.UninstallRecordFolderName, TepObjectConstants.UninstallRecordFileName);
 
             if (!File.Exists(recordFilepath))
             {
@@ -488,7 +488,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
                 descriptiveName = versionPrefix + descriptiveName;
 
-                string manifestPath = Path.Combine(subfolder, "Manifest.xml");
+                string manifestPath = Path.Combine(subfolder, TepObjectConstants.ManifestFileName);
                 if (!File.Exists(manifestPath))
                 {
                     continue;
@@ -509,7 +509,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
                 // This is the same flag file that FlagPackagesForUninstall creates, so a flagged
                 // package is listed with remove set until it is actually removed.
-                bool remove = File.Exists(Path.Combine(subfolder, "RemoveExtensionOnStartup"));
+                bool remove = File.Exists(Path.Combine(subfolder, TepObjectConstants.UninstallFlagFileName));
                 // Skip the folder if showing Uninstall folders and this folder is not flagged for removal.
                 if (onlyShowPackagesToRemove && !remove) continue;
 

@@ -159,7 +159,7 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             // This always deletes the default Tekla_TEP folder, even when a custom TempFolder was
             // passed to the constructor.
-            var tepTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Tekla_TEP");
+            var tepTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
             if (!FileUtilities.DeleteFilesAndFoldersRecursively(tepTempFolder))
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - unable to clean up the temporary folder: " + tepTempFolder);
@@ -190,7 +190,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private bool SetupUserTempFolder()
         {
-            var newTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Tekla_TEP");
+            var newTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
             this.TempFolder = newTempFolder;
             Logger.Instance.WriteMessageToLog("Setting temporary folder to:", newTempFolder);
             return FileUtilities.CreateCleanFolder(newTempFolder);
@@ -342,14 +342,14 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool CopyManifestToUninstallFolder()
         {
             Logger.Instance.WriteMessageToLog("Copying manifest from temporary folder to uninstall folder.");
-            var manifestFile = System.IO.Path.Combine(this.TempFolder, "Manifest.xml");
+            var manifestFile = System.IO.Path.Combine(this.TempFolder, TepObjectConstants.ManifestFileName);
             if (!System.IO.File.Exists(manifestFile))
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - Unable to find manifest file in temporary folder.", manifestFile);
                 return false;
             }
 
-            var manifestDestination = System.IO.Path.Combine(this.uninstallFolder, "Manifest.xml");
+            var manifestDestination = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.ManifestFileName);
 
             try
             {
@@ -368,7 +368,7 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool CopyIconToUninstallFolder()
         {
             Logger.Instance.WriteMessageToLog("Copying icon from temporary folder to uninstall folder.");
-            var iconFile = System.IO.Path.Combine(this.TempFolder, "Icon.png");
+            var iconFile = System.IO.Path.Combine(this.TempFolder, TepObjectConstants.IconFileName);
             if (!System.IO.File.Exists(iconFile))
             {
                 Logger.Instance.WriteErrorMessageToLog("Unable to find icon file in temporary folder:", iconFile);
@@ -376,7 +376,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 return true; // a missing package icon isn't an issue.
             }
 
-            var iconDestination = System.IO.Path.Combine(this.uninstallFolder, "Icon.png");
+            var iconDestination = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.IconFileName);
             try
             {
                 System.IO.File.Copy(iconFile, iconDestination, true);
@@ -445,7 +445,7 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool WriteInstalledFileRecord()
         {
             Logger.Instance.WriteMessageToLog("Writing installed file record to uninstall folder.");
-            var uninstallRecordPath = System.IO.Path.Combine(this.uninstallFolder, "UninstallRecord", "InstalledFiles.xml");
+            var uninstallRecordPath = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.UninstallRecordFolderName, TepObjectConstants.UninstallRecordFileName);
             var dir = System.IO.Path.GetDirectoryName(uninstallRecordPath);
             if (dir != null && !System.IO.Directory.Exists(dir))
             {

@@ -16,37 +16,37 @@ namespace Tekla.Structures.ObreZa.Objects
     {
         public static string GetExtensionsRecordsFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(dataDir, "Extensions");
+            return Path.Combine(dataDir, FileUtilities.ExtensionsFolderName);
         }
 
         public static string GetInstalledExtensionsFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "Installed");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), FileUtilities.InstalledFolderName);
         }
 
         public static string GetPackagesToInstallFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "To be installed");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), FileUtilities.ToBeInstalledFolderName);
         }
 
         public static string GetLogFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "TSEP Logs");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), TepObjectConstants.LogFolderName);
         }
 
         public static string GetSavedMessagesPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "Stored messages");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), TepObjectConstants.SavedMessageFolderName);
         }
 
         public static string GetCancelledInstallationsFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "Cancelled installations");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), FileUtilities.CancelledInstallationsFolderName);
         }
 
         public static string GetInvalidTsepFileFolderPathForVersion(string dataDir)
         {
-            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), "Invalid installations");
+            return Path.Combine(GetExtensionsRecordsFolderPathForVersion(dataDir), FileUtilities.InvalidPackagesFolderName);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Tekla.Structures.ObreZa.Objects
             {
                 // The flag file is empty, and only its presence matters. FileMode.Create truncates
                 // any existing flag.
-                File.Open(Path.Combine(uninstallFolder, "RemoveExtensionOnStartup"), FileMode.Create).Close();
+                File.Open(Path.Combine(uninstallFolder, TepObjectConstants.UninstallFlagFileName), FileMode.Create).Close();
             }
             catch (Exception e)
             {
@@ -120,7 +120,7 @@ namespace Tekla.Structures.ObreZa.Objects
         public static string GetTeklaStructuresAssemblyLocation()
         {
             string currentFolderPath = typeof(TepObjectUtilities).Assembly.Location;
-            while (!File.Exists(Path.Combine(currentFolderPath, "teklastructures.exe")))
+            while (!File.Exists(Path.Combine(currentFolderPath, TepObjectConstants.TeklaStructuresAppName)))
             {
                 string parentPath = GetParentPath(currentFolderPath);
                 if (string.IsNullOrEmpty(parentPath))
@@ -242,12 +242,12 @@ namespace Tekla.Structures.ObreZa.Objects
 
         public static void MovePackageToCancelledInstallationsFolder(string activeTeklaVersionDataDir, string packageFilePath)
         {
-            MovePackageFromQueueToHoldingFolder(activeTeklaVersionDataDir, packageFilePath, "Cancelled installations");
+            MovePackageFromQueueToHoldingFolder(activeTeklaVersionDataDir, packageFilePath, FileUtilities.CancelledInstallationsFolderName);
         }
 
         public static void MovePackageToInvalidTsepFilesFolder(string activeTeklaVersionDataDir, string packageFilePath)
         {
-            MovePackageFromQueueToHoldingFolder(activeTeklaVersionDataDir, packageFilePath, "Invalid installations");
+            MovePackageFromQueueToHoldingFolder(activeTeklaVersionDataDir, packageFilePath, FileUtilities.InvalidPackagesFolderName);
         }
 
         /// <summary>
@@ -444,7 +444,7 @@ namespace Tekla.Structures.ObreZa.Objects
             count = 0;
             try
             {
-                using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
+                using var key = Registry.LocalMachine.OpenSubKey(TepObjectConstants.SharedDllsRegKey);
                 if (key == null)
                 {
                     return true; // Key doesn't exist, all the files in this key are available to be overwritten.
@@ -478,7 +478,7 @@ namespace Tekla.Structures.ObreZa.Objects
             var registryKeyPath = NormalisePath(sharedFilePath);
             try
             {
-                using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs");
+                using var key = Registry.LocalMachine.CreateSubKey(TepObjectConstants.SharedDllsRegKey);
                 if (key == null)
                 {
                     return false;
@@ -537,13 +537,13 @@ namespace Tekla.Structures.ObreZa.Objects
         /// </summary>
         internal static List<string> GetMacroRuntimeFilePaths(string macroPath)
         {
-            if (!macroPath.EndsWith(".cs"))
+            if (!macroPath.EndsWith(TepObjectConstants.TeklaMacroFileExtension))
             {
                 return null;
             }
 
             var extensionsToReplaceWith = new[] { ".dll", ".cs.dll", ".pdb", ".cs.pdb" };
-            var partPath = macroPath.Substring(0, macroPath.LastIndexOf(".cs", StringComparison.CurrentCultureIgnoreCase));
+            var partPath = macroPath.Substring(0, macroPath.LastIndexOf(TepObjectConstants.TeklaMacroFileExtension, StringComparison.CurrentCultureIgnoreCase));
             return extensionsToReplaceWith.Select(newExtension => partPath + newExtension).ToList();
         }
 
@@ -645,12 +645,12 @@ namespace Tekla.Structures.ObreZa.Objects
             // general message.
             if (ex.GetType() == typeof(System.Security.SecurityException) || ex.GetType() == typeof(UnauthorizedAccessException))
             {
-                Logger.Instance.WriteErrorMessageToLog($@"Exception thrown when trying to open registry key {@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs"} for writing - inadequate user rights,");
+                Logger.Instance.WriteErrorMessageToLog($@"Exception thrown when trying to open registry key {TepObjectConstants.SharedDllsRegKey} for writing - inadequate user rights,");
                 Logger.Instance.WriteExceptionToLog(ex);
             }
             else
             {
-                Logger.Instance.WriteErrorMessageToLog($"Exception thrown when trying to read shared file data from registry at {@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\SharedDLLs"} for file {filePath}");
+                Logger.Instance.WriteErrorMessageToLog($"Exception thrown when trying to read shared file data from registry at {TepObjectConstants.SharedDllsRegKey} for file {filePath}");
                 Logger.Instance.WriteExceptionToLog(ex);
             }
         }
@@ -663,7 +663,7 @@ namespace Tekla.Structures.ObreZa.Objects
             try
             {
                 using var localKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
-                foreach (var registrySoftwareKeyPath in new[] { @"SOFTWARE\\Brimeto\\Tekla Structures\\", @"SOFTWARE\\Tekla\\Structures\\" })
+                foreach (var registrySoftwareKeyPath in new[] { TepObjectConstants.TsKeyPath2019AndLater, TepObjectConstants.TsKeyPathPre2019 })
                 {
                     using var key = localKey.OpenSubKey(registrySoftwareKeyPath);
                     if (key == null)
@@ -686,7 +686,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private static void AddVersionRecordForInstallation(RegistryKey localKey, string versionLongName, ICollection<InstalledTeklaVersionRecord> versionList)
         {
-            using var setupKey = localKey.OpenSubKey(versionLongName + @"\\setup");
+            using var setupKey = localKey.OpenSubKey(versionLongName + TepObjectConstants.SetupPath);
             if (setupKey == null)
             {
                 return;
@@ -704,16 +704,16 @@ namespace Tekla.Structures.ObreZa.Objects
 
             // Installations named "Work_TSEP" (any case) use EnvDir and MainDir directly instead
             // of the versioned subfolders.
-            var insideSafeDir = versionLongName.Equals("Work_TSEP", StringComparison.InvariantCultureIgnoreCase) ? envDir.TrimEnd(Path.DirectorySeparatorChar) : tsBinDirNt;
-            var safeExe = versionLongName.Equals("Work_TSEP", StringComparison.InvariantCultureIgnoreCase) ? mainDir.TrimEnd(Path.DirectorySeparatorChar) : Path.Combine(mainDir, versionDirString, "nt", "bin");
+            var insideSafeDir = versionLongName.Equals(TepObjectConstants.WorkTsepRegistryKey, StringComparison.InvariantCultureIgnoreCase) ? envDir.TrimEnd(Path.DirectorySeparatorChar) : tsBinDirNt;
+            var safeExe = versionLongName.Equals(TepObjectConstants.WorkTsepRegistryKey, StringComparison.InvariantCultureIgnoreCase) ? mainDir.TrimEnd(Path.DirectorySeparatorChar) : Path.Combine(mainDir, versionDirString, "nt", "bin");
             var unsafeExe = Path.Combine(mainDir, versionDirString, "bin");
             // The nt\bin path is tried before bin, and the installation is skipped when neither
             // holds teklastructures.exe.
-            if (File.Exists(Path.Combine(safeExe, "teklastructures.exe")))
+            if (File.Exists(Path.Combine(safeExe, TepObjectConstants.TeklaStructuresAppName)))
             {
                 versionList.Add(new InstalledTeklaVersionRecord(versionLongName, teklaVersion, insideSafeDir, safeExe));
             }
-            else if (File.Exists(Path.Combine(unsafeExe, "teklastructures.exe")))
+            else if (File.Exists(Path.Combine(unsafeExe, TepObjectConstants.TeklaStructuresAppName)))
             {
                 versionList.Add(new InstalledTeklaVersionRecord(versionLongName, teklaVersion, insideSafeDir, unsafeExe));
             }

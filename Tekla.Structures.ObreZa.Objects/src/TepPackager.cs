@@ -34,7 +34,7 @@ namespace Tekla.Structures.ObreZa.Objects
             if (File.Exists(filePath))
             {
                 Logger.Instance.WriteMessageToLog("Reading installation definition from:", filePath);
-                this.InstallationDefinition = new TepInstallationDefinition(filePath, new TeklaVersion("5.0"), @"l:\teklastructures\teptest");
+                this.InstallationDefinition = new TepInstallationDefinition(filePath, new TeklaVersion(TepObjectConstants.ValidationTargetVersion), TepObjectConstants.ValidationTargetVersionDataDir);
             }
 
             // Success requires both a definition and its own installability check, not just a file
@@ -205,7 +205,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
             Logger.Instance.WriteMessageToLog("Trying to override the product version in the package definition file with: " + newProductVersion);
 
-            XmlNode root = document.SelectSingleNode("TEP");
+            XmlNode root = document.SelectSingleNode(TepObjectConstants.TepNodeLabelInXmlFile);
             if (root == null)
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - invalid TEP node in the xml file.");
@@ -254,7 +254,7 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             Logger.Instance.WriteErrorMessageToLog(string.Format(
                 "Error - the product has the {0} attribute set to true, but no environment ini files were found.",
-                "InitializeEnvironment"));
+                TepProduct.InitializeEnvironmentAttributeName));
             Logger.Instance.WriteMessageToLog("Did you intend to include some env ini files? If not set that attribute to false.");
         }
 
@@ -303,7 +303,7 @@ namespace Tekla.Structures.ObreZa.Objects
             {
                 if (File.Exists(this.tepDefinitionXmlFilePath))
                 {
-                    var packageUri = TepPath.CreateCompatiblePartUri(new Uri("Manifest.xml", UriKind.Relative));
+                    var packageUri = TepPath.CreateCompatiblePartUri(new Uri(TepObjectConstants.ManifestFileName, UriKind.Relative));
                     
                     // The manifest is stored as text/xml under the fixed name Manifest.xml,
                     // compressed.
@@ -357,7 +357,7 @@ namespace Tekla.Structures.ObreZa.Objects
             Logger.Instance.WriteMessageToLog("Adding icon file:", sourceIconPath);
             try
             {
-                var packageUri = TepPath.CreateCompatiblePartUri(new Uri("Icon.png", UriKind.Relative));
+                var packageUri = TepPath.CreateCompatiblePartUri(new Uri(TepObjectConstants.IconFileName, UriKind.Relative));
    
                 // The icon is stored uncompressed under the fixed name Icon.png, whatever the
                 // source file is called.

@@ -229,7 +229,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			// With no resolver, external DTDs and entities referenced by the file are not fetched.
 			xmlDoc.XmlResolver = null;
 			xmlDoc.Load(xmlFileStream);
-			XmlNode tepNode = xmlDoc.SelectSingleNode("TEP");
+			XmlNode tepNode = xmlDoc.SelectSingleNode(TepObjectConstants.TepNodeLabelInXmlFile);
 			if (tepNode == null)
 			{
 				// A document without a top-level TEP element is not a product definition and gives
@@ -319,7 +319,7 @@ namespace Tekla.Structures.ObreZa.Objects
 				using (Package package = Package.Open(packageFilePath, FileMode.Open, FileAccess.Read))
 				{
 					// Only the definition's validity and its Product are used from this call.
-					TepInstallationDefinition definition = TepInstallationDefinition.CreateDefinitionFromPackageManifest(package, new TeklaVersion("5.0"), "l:\\teklastructures\\teptest", null);
+					TepInstallationDefinition definition = TepInstallationDefinition.CreateDefinitionFromPackageManifest(package, new TeklaVersion(TepObjectConstants.ValidationTargetVersion), TepObjectConstants.ValidationTargetVersionDataDir, null);
 					if (definition != null && definition.IsValidForInstalling && definition.Product != null)
 					{
 						// The icon is read only when IconPath is set. The part loaded is always
@@ -376,7 +376,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			writer.WriteAttributeString("IconPath", IconPath);
 			// This getter throws when the flag is null or the product has minimum data. Because of
 			// that, writing such a product fails with InvalidOperationException.
-			writer.WriteAttributeString("InitializeEnvironment", InitializeEnvironment.ToString());
+			writer.WriteAttributeString(InitializeEnvironmentAttributeName, InitializeEnvironment.ToString());
 			writer.WriteAttributeString("Type", Type.ToString());
 			writer.WriteStartElement("TeklaVersions");
 			foreach (TeklaVersion version in SupportedTeklaVersions)
@@ -389,13 +389,13 @@ namespace Tekla.Structures.ObreZa.Objects
 			// back to the defaults when they are absent.
 			if (!(MinSupportedTeklaVersion == null))
 			{
-				writer.WriteStartElement("MinTeklaVersion");
+				writer.WriteStartElement(TepObjectConstants.MinVersionKey);
 				writer.WriteAttributeString("Name", (string)MinSupportedTeklaVersion);
 				writer.WriteEndElement();
 			}
 			if (!(MaxSupportedTeklaVersion == null))
 			{
-				writer.WriteStartElement("MaxTeklaVersion");
+				writer.WriteStartElement(TepObjectConstants.MaxVersionKey);
 				writer.WriteAttributeString("Name", (string)MaxSupportedTeklaVersion);
 				writer.WriteEndElement();
 			}
@@ -525,13 +525,13 @@ namespace Tekla.Structures.ObreZa.Objects
 		private static Tekla.Structures.ObreZa.TeklaVersion GetMinSupportedTeklaVersion(XmlNode xmlNode)
 		{
 			// Used when the file has no single MinTeklaVersion element.
-			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, "MinTeklaVersion", new Tekla.Structures.ObreZa.TeklaVersion("2016.0"));
+			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MinVersionKey, new Tekla.Structures.ObreZa.TeklaVersion(TepObjectConstants.DefaultMinSupportedVersion));
 		}
 
 		private static Tekla.Structures.ObreZa.TeklaVersion GetMaxSupportedTeklaVersion(XmlNode xmlNode)
 		{
 			// Used when the file has no single MaxTeklaVersion element.
-			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, "MaxTeklaVersion", new Tekla.Structures.ObreZa.TeklaVersion("2099.1"));
+			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MaxVersionKey, new Tekla.Structures.ObreZa.TeklaVersion(TepObjectConstants.DefaultMaxSupportedVersion));
 		}
 
 		private static Tekla.Structures.ObreZa.TeklaVersion GetSupportedTeklaVersionsLimitFromXmlElement(XmlNode xmlNode, string key, Tekla.Structures.ObreZa.TeklaVersion defaultValue)
@@ -613,7 +613,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		private static BitmapImage GetIconFromPackage(Package package)
 		{
 			BitmapImage iconSource = new BitmapImage();
-			System.Uri packageIconUri = TepPath.CreateCompatiblePartUri(new System.Uri("Icon.png", UriKind.Relative));
+			System.Uri packageIconUri = TepPath.CreateCompatiblePartUri(new System.Uri(TepObjectConstants.IconFileName, UriKind.Relative));
 			if (!package.PartExists(packageIconUri))
 			{
 				Logger.Instance.WriteMessageToLog("Error Package icon is missing.");
@@ -638,7 +638,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
 		private static bool? GetInitializeEnvironmentFlagFromXmlElement(XmlElement element)
 		{
-			string intializeEnvironmentAttr = element.GetAttribute("InitializeEnvironment");
+			string intializeEnvironmentAttr = element.GetAttribute(InitializeEnvironmentAttributeName);
 			if (string.IsNullOrEmpty(intializeEnvironmentAttr))
 			{
 				// A missing attribute counts as false. Text that cannot be parsed gives null,
@@ -649,7 +649,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				return boolValue;
 			}
-			Logger.Instance.WriteErrorMessageToLog(string.Format("Unable to parse the value of '{0}' from {1}, should be either true or false.", "InitializeEnvironment", intializeEnvironmentAttr));
+			Logger.Instance.WriteErrorMessageToLog(string.Format("Unable to parse the value of '{0}' from {1}, should be either true or false.", InitializeEnvironmentAttributeName, intializeEnvironmentAttr));
 			return null;
 		}
 
@@ -761,7 +761,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		{
 			if (!initializeEnvironment.HasValue)
 			{
-				Logger.Instance.WriteErrorMessageToLog(string.Format("Error - {0} setting is invalid.", "InitializeEnvironment"));
+				Logger.Instance.WriteErrorMessageToLog(string.Format("Error - {0} setting is invalid.", InitializeEnvironmentAttributeName));
 				return false;
 			}
 			return true;
