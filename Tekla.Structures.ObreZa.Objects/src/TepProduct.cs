@@ -25,11 +25,11 @@ namespace Tekla.Structures.ObreZa.Objects
 
 		private string iconPath;
 
-		private System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion> supportedTeklaVersions;
+		private List<TeklaVersion> supportedTeklaVersions;
 
-		private Tekla.Structures.ObreZa.TeklaVersion maxSupportedTeklaVersion;
+		private TeklaVersion maxSupportedTeklaVersion;
 
-		private Tekla.Structures.ObreZa.TeklaVersion minSupportedTeklaVersion;
+		private TeklaVersion minSupportedTeklaVersion;
 
 		private bool? isValidForInstalling;
 
@@ -41,7 +41,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of Id when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of Id when product was created with minimum data.");
 				}
 				return id;
 			}
@@ -51,9 +51,9 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 		}
 
-		public System.Guid UpgradeCode { get; private set; }
+		public Guid UpgradeCode { get; private set; }
 
-		public System.Version ProductVersion { get; internal set; }
+		public Version ProductVersion { get; internal set; }
 
 		public string LocaleId
 		{
@@ -61,7 +61,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of LocaleId when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of LocaleId when product was created with minimum data.");
 				}
 				return localeId;
 			}
@@ -83,7 +83,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of IconPath when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of IconPath when product was created with minimum data.");
 				}
 				return iconPath;
 			}
@@ -93,29 +93,29 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 		}
 
-		public System.Collections.Generic.IList<Tekla.Structures.ObreZa.TeklaVersion> SupportedTeklaVersions
+		public IList<TeklaVersion> SupportedTeklaVersions
 		{
 			get
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of SupportedTeklaVersions when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of SupportedTeklaVersions when product was created with minimum data.");
 				}
 				return supportedTeklaVersions;
 			}
 			private set
 			{
-				supportedTeklaVersions = System.Linq.Enumerable.ToList(value);
+				supportedTeklaVersions = value.ToList();
 			}
 		}
 
-		public Tekla.Structures.ObreZa.TeklaVersion MaxSupportedTeklaVersion
+		public TeklaVersion MaxSupportedTeklaVersion
 		{
 			get
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of MaxSupportedTeklaVersion when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of MaxSupportedTeklaVersion when product was created with minimum data.");
 				}
 				return maxSupportedTeklaVersion;
 			}
@@ -125,13 +125,13 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 		}
 
-		public Tekla.Structures.ObreZa.TeklaVersion MinSupportedTeklaVersion
+		public TeklaVersion MinSupportedTeklaVersion
 		{
 			get
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of MinSupportedTeklaVersion when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of MinSupportedTeklaVersion when product was created with minimum data.");
 				}
 				return minSupportedTeklaVersion;
 			}
@@ -149,12 +149,12 @@ namespace Tekla.Structures.ObreZa.Objects
 			{
 				if (HasMinimumProductData)
 				{
-					throw new System.InvalidOperationException("Attempting to get value of InitializeEnvironment when product was created with minimum data.");
+					throw new InvalidOperationException("Attempting to get value of InitializeEnvironment when product was created with minimum data.");
 				}
 				// The flag becomes null when the XML value could not be parsed as true or false.
 				if (!initializeEnvironment.HasValue)
 				{
-					throw new System.InvalidOperationException("InitializeEnvironment should be true or false, not null");
+					throw new InvalidOperationException("InitializeEnvironment should be true or false, not null");
 				}
 				return initializeEnvironment.Value;
 			}
@@ -173,13 +173,13 @@ namespace Tekla.Structures.ObreZa.Objects
 		/// </summary>
 		internal bool IsValidForInstalling => isValidForInstalling ?? IsInstallable();
 
-		public TepProduct(string id, System.Guid upgradeCode, System.Version productVersion, string localeId, string productName, string manufacturer, string description, string iconPath, System.Tuple<System.Collections.Generic.IList<Tekla.Structures.ObreZa.TeklaVersion>, Tekla.Structures.ObreZa.TeklaVersion, Tekla.Structures.ObreZa.TeklaVersion> supportedVersionsData, ProductTypeEnum productType, bool? initializeEnvironment = false)
+		public TepProduct(string id, Guid upgradeCode, Version productVersion, string localeId, string productName, string manufacturer, string description, string iconPath, Tuple<IList<TeklaVersion>, TeklaVersion, TeklaVersion> supportedVersionsData, ProductTypeEnum productType, bool? initializeEnvironment = false)
 		{
 			// A null list is refused here, but null Min or Max is allowed and reported later by
 			// AnyNullVersionData.
 			if (supportedVersionsData == null || supportedVersionsData.Item1 == null)
 			{
-				throw new System.ArgumentException(string.Format("Both {0} or {0}.Item1 must not be null.", "supportedVersionsData"));
+				throw new ArgumentException(string.Format("Both {0} or {0}.Item1 must not be null.", "supportedVersionsData"));
 			}
 			Id = id;
 			UpgradeCode = upgradeCode;
@@ -190,7 +190,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			Description = description;
 			IconPath = iconPath;
 			// The list is copied, so later changes to the caller's list do not affect the product.
-			SupportedTeklaVersions = Enumerable.ToList(supportedVersionsData.Item1);
+			SupportedTeklaVersions = supportedVersionsData.Item1.ToList();
 			MinSupportedTeklaVersion = supportedVersionsData.Item2;
 			MaxSupportedTeklaVersion = supportedVersionsData.Item3;
 			Type = productType;
@@ -210,12 +210,12 @@ namespace Tekla.Structures.ObreZa.Objects
 			try
 			{
 				// FileShare.Read lets other readers open the file while it is loaded.
-				using (FileStream xmlFileStream = System.IO.File.Open(xmlFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+				using (FileStream xmlFileStream = File.Open(xmlFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					return CreateProductFromXmlFileStream(xmlFileStream);
 				}
 			}
-			catch (System.Exception e)
+			catch (Exception e)
 			{
 				Logger.Instance.WriteExceptionToLog(e);
 				// Any failure, including a missing file or bad XML, yields null after logging.
@@ -248,7 +248,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		{
 			if (element == null)
 			{
-				throw new System.ArgumentNullException(Logger.Instance.WriteNullParameterErrorMessage("TepProduct", "CreateAndValidateProductFromXmlElement", "element", false));
+				throw new ArgumentNullException(Logger.Instance.WriteNullParameterErrorMessage("TepProduct", "CreateAndValidateProductFromXmlElement", "element", false));
 			}
 			try
 			{
@@ -260,12 +260,12 @@ namespace Tekla.Structures.ObreZa.Objects
 				string manufacturer = element.GetAttribute("Manufacturer");
 				string description = element.GetAttribute("Description");
 				string iconPath = element.GetAttribute("IconPath");
-				Tuple<IList<Tekla.Structures.ObreZa.TeklaVersion>, Tekla.Structures.ObreZa.TeklaVersion, Tekla.Structures.ObreZa.TeklaVersion> supportedVersionsData = Tuple.Create((IList<Tekla.Structures.ObreZa.TeklaVersion>)GetSupportedTeklaVersionsFromXmlElement(element), GetMinSupportedTeklaVersion(element), GetMaxSupportedTeklaVersion(element));
+				Tuple<IList<TeklaVersion>, TeklaVersion, TeklaVersion> supportedVersionsData = Tuple.Create((IList<TeklaVersion>)GetSupportedTeklaVersionsFromXmlElement(element), GetMinSupportedTeklaVersion(element), GetMaxSupportedTeklaVersion(element));
 				ProductTypeEnum productType = GetTypeFromXmlElement(element);
 				bool? initializeEnvironment = GetInitializeEnvironmentFlagFromXmlElement(element);
 				// new Guid and new Version throw on empty or malformed attribute text. The catch
 				// below logs that and returns null.
-				TepProduct product = new TepProduct(id, new System.Guid(upgradeCode), new System.Version(productVersion), localeId, productName, manufacturer, description, iconPath, supportedVersionsData, productType, initializeEnvironment);
+				TepProduct product = new TepProduct(id, new Guid(upgradeCode), new Version(productVersion), localeId, productName, manufacturer, description, iconPath, supportedVersionsData, productType, initializeEnvironment);
 				// A product that fails the install checks is never returned, only null.
 				if (!product.IsValidForInstalling)
 				{
@@ -273,7 +273,7 @@ namespace Tekla.Structures.ObreZa.Objects
 				}
 				return product;
 			}
-			catch (System.Exception e)
+			catch (Exception e)
 			{
 				Logger.Instance.WriteExceptionToLog(e);
 				return null;
@@ -285,12 +285,12 @@ namespace Tekla.Structures.ObreZa.Objects
 			// At least three entries are required. Any extra entries are ignored.
 			if (data == null || data.Count() < 3)
 			{
-				System.ArgumentException e = new System.ArgumentException("Expected data array to have three elements.");
+				ArgumentException e = new ArgumentException("Expected data array to have three elements.");
 				Logger.Instance.WriteExceptionToLog(e);
 				throw e;
 			}
 			// A blank name or an unparseable version or GUID returns null instead of throwing.
-			if (string.IsNullOrWhiteSpace(data[0]) || !System.Version.TryParse(data[1], out var version) || !System.Guid.TryParse(data[2], out var upgradeCode))
+			if (string.IsNullOrWhiteSpace(data[0]) || !Version.TryParse(data[1], out var version) || !Guid.TryParse(data[2], out var upgradeCode))
 			{
 				return null;
 			}
@@ -310,7 +310,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		public static Tuple<TepProduct, BitmapImage> GetTepProductAndIconFromTepPackage(string packageFilePath)
 		{
 			BitmapImage iconSource = null;
-			if (string.IsNullOrEmpty(packageFilePath) || !System.IO.File.Exists(packageFilePath))
+			if (string.IsNullOrEmpty(packageFilePath) || !File.Exists(packageFilePath))
 			{
 				return null;
 			}
@@ -332,14 +332,14 @@ namespace Tekla.Structures.ObreZa.Objects
 					}
 				}
 			}
-			catch (System.Exception e)
+			catch (Exception e)
 			{
 				Logger.Instance.WriteExceptionToLog(e);
 			}
 			return null;
 		}
 
-		public static Tuple<TeklaVersion, TeklaVersion, System.Collections.Generic.List<TeklaVersion>> GetValidVersionsForPackage(string tepFilePath)
+		public static Tuple<TeklaVersion, TeklaVersion, List<TeklaVersion>> GetValidVersionsForPackage(string tepFilePath)
 		{
 			Tuple<TepProduct, BitmapImage> productFromPackage = GetTepProductAndIconFromTepPackage(tepFilePath);
 			if (productFromPackage == null)
@@ -347,7 +347,7 @@ namespace Tekla.Structures.ObreZa.Objects
 				return null;
 			}
 			TepProduct product = productFromPackage.Item1;
-			return new Tuple<TeklaVersion, TeklaVersion, System.Collections.Generic.List<TeklaVersion>>(product.MinSupportedTeklaVersion, product.MaxSupportedTeklaVersion, Enumerable.ToList(product.SupportedTeklaVersions));
+			return new Tuple<TeklaVersion, TeklaVersion, List<TeklaVersion>>(product.MinSupportedTeklaVersion, product.MaxSupportedTeklaVersion, product.SupportedTeklaVersions.ToList());
 		}
 
 		public static string GetProductTypeTranslationKey(ProductTypeEnum productType)
@@ -361,7 +361,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		{
 			if (writer == null)
 			{
-				throw new System.ArgumentNullException(Logger.Instance.WriteNullParameterErrorMessage("TepProduct", "WriteXmlRecord", "writer", false));
+				throw new ArgumentNullException(Logger.Instance.WriteNullParameterErrorMessage("TepProduct", "WriteXmlRecord", "writer", false));
 			}
 			writer.WriteStartElement("Product");
 			// Id, LocaleId and IconPath also throw for minimum-data products, so only fully read
@@ -413,11 +413,11 @@ namespace Tekla.Structures.ObreZa.Objects
 			return (appendProductVersionToName ? (Id + "_" + ProductVersion) : Id) + ".tsep";
 		}
 
-		public bool CanInstallToVersion(Tekla.Structures.ObreZa.TeklaVersion targetTeklaVersion)
+		public bool CanInstallToVersion(TeklaVersion targetTeklaVersion)
 		{
 			// An exact match in the explicit list is enough. Only when there is no match does the
 			// Min/Max range decide.
-			if (!SupportedTeklaVersions.Any((Tekla.Structures.ObreZa.TeklaVersion version) => version == targetTeklaVersion))
+			if (!SupportedTeklaVersions.Any(version => version == targetTeklaVersion))
 			{
 				return targetTeklaVersion.IsWithinRange(MinSupportedTeklaVersion, MaxSupportedTeklaVersion);
 			}
@@ -454,7 +454,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			Logger.Instance.WriteMessageToLog("Attempting to validate the Product's Type setting.");
 			if (Type == ProductTypeEnum.Invalid)
 			{
-				System.Collections.Generic.List<ProductTypeEnum> validTypeValues = ((ProductTypeEnum[])System.Enum.GetValues(typeof(ProductTypeEnum))).ToList();
+				List<ProductTypeEnum> validTypeValues = ((ProductTypeEnum[])Enum.GetValues(typeof(ProductTypeEnum))).ToList();
 				// Index 1 is removed before index 0. Removing 0 first would shift the list and
 				// drop the wrong entry.
 				validTypeValues.RemoveAt(1);
@@ -467,7 +467,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 			if (Type == ProductTypeEnum.Undefined && !warnOnlyOnNoType)
 			{
-				System.Collections.Generic.List<ProductTypeEnum> validTypeValues2 = ((ProductTypeEnum[])System.Enum.GetValues(typeof(ProductTypeEnum))).ToList();
+				List<ProductTypeEnum> validTypeValues2 = ((ProductTypeEnum[])Enum.GetValues(typeof(ProductTypeEnum))).ToList();
 				validTypeValues2.RemoveAt(1);
 				validTypeValues2.RemoveAt(0);
 				Logger.Instance.WriteErrorMessageToLog("Error - The Type value must now be correctly defined within the Product data of the TSEP definition file in order to create the package.");
@@ -478,7 +478,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 			if (Type == ProductTypeEnum.Undefined && warnOnlyOnNoType)
 			{
-				System.Collections.Generic.List<ProductTypeEnum> validTypeValues3 = ((ProductTypeEnum[])System.Enum.GetValues(typeof(ProductTypeEnum))).ToList();
+				List<ProductTypeEnum> validTypeValues3 = ((ProductTypeEnum[])Enum.GetValues(typeof(ProductTypeEnum))).ToList();
 				validTypeValues3.RemoveAt(1);
 				validTypeValues3.RemoveAt(0);
 				Logger.Instance.WriteMessageToLog("Warning - This package does not have the Product Type value defined within the Product data of the TSEP definition file.");
@@ -503,12 +503,12 @@ namespace Tekla.Structures.ObreZa.Objects
 			// one pass. The stored result becomes false as soon as any step fails and never goes
 			// back to true.
 			isValidForInstalling = ValidateId();
-			isValidForInstalling = (ValidateProductCode() ? isValidForInstalling : new bool?(value: false));
-			isValidForInstalling = (ValidateLanguage() ? isValidForInstalling : new bool?(value: false));
-			isValidForInstalling = (ValidateName() ? isValidForInstalling : new bool?(value: false));
-			isValidForInstalling = (ValidateManufacturer() ? isValidForInstalling : new bool?(value: false));
-			isValidForInstalling = (ValidateVersionTargets() ? isValidForInstalling : new bool?(value: false));
-			isValidForInstalling = (ValidateInitializeEnvironment() ? isValidForInstalling : new bool?(value: false));
+			isValidForInstalling = (ValidateProductCode() ? isValidForInstalling : false);
+			isValidForInstalling = (ValidateLanguage() ? isValidForInstalling : false);
+			isValidForInstalling = (ValidateName() ? isValidForInstalling : false);
+			isValidForInstalling = (ValidateManufacturer() ? isValidForInstalling : false);
+			isValidForInstalling = (ValidateVersionTargets() ? isValidForInstalling : false);
+			isValidForInstalling = (ValidateInitializeEnvironment() ? isValidForInstalling : false);
 			if (isValidForInstalling == false)
 			{
 				Logger.Instance.WriteErrorMessageToLog("Error - Product data is not correctly set up for installing the package.");
@@ -517,26 +517,26 @@ namespace Tekla.Structures.ObreZa.Objects
 			return true;
 		}
 
-		private static System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion> GetSupportedTeklaVersionsFromXmlElement(XmlNode xmlNode)
+		private static List<TeklaVersion> GetSupportedTeklaVersionsFromXmlElement(XmlNode xmlNode)
 		{
 			return GetTeklaVersionsFromXmlElement(xmlNode, "TeklaVersion");
 		}
 
-		private static Tekla.Structures.ObreZa.TeklaVersion GetMinSupportedTeklaVersion(XmlNode xmlNode)
+		private static TeklaVersion GetMinSupportedTeklaVersion(XmlNode xmlNode)
 		{
 			// Used when the file has no single MinTeklaVersion element.
-			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MinVersionKey, new Tekla.Structures.ObreZa.TeklaVersion(TepObjectConstants.DefaultMinSupportedVersion));
+			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MinVersionKey, new TeklaVersion(TepObjectConstants.DefaultMinSupportedVersion));
 		}
 
-		private static Tekla.Structures.ObreZa.TeklaVersion GetMaxSupportedTeklaVersion(XmlNode xmlNode)
+		private static TeklaVersion GetMaxSupportedTeklaVersion(XmlNode xmlNode)
 		{
 			// Used when the file has no single MaxTeklaVersion element.
-			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MaxVersionKey, new Tekla.Structures.ObreZa.TeklaVersion(TepObjectConstants.DefaultMaxSupportedVersion));
+			return GetSupportedTeklaVersionsLimitFromXmlElement(xmlNode, TepObjectConstants.MaxVersionKey, new TeklaVersion(TepObjectConstants.DefaultMaxSupportedVersion));
 		}
 
-		private static Tekla.Structures.ObreZa.TeklaVersion GetSupportedTeklaVersionsLimitFromXmlElement(XmlNode xmlNode, string key, Tekla.Structures.ObreZa.TeklaVersion defaultValue)
+		private static TeklaVersion GetSupportedTeklaVersionsLimitFromXmlElement(XmlNode xmlNode, string key, TeklaVersion defaultValue)
 		{
-			System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion> tempList = GetTeklaVersionsFromXmlElement(xmlNode, key);
+			List<TeklaVersion> tempList = GetTeklaVersionsFromXmlElement(xmlNode, key);
 			// Zero or several limit elements both fall back to the default. If the helper returns
 			// null because an entry was bad, Count throws, and the catch in
 			// CreateAndValidateProductFromXmlElement turns that into a null product.
@@ -559,7 +559,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 			// Enum.TryParse also accepts numeric text. The literal name "Invalid" is treated the
 			// same as unparseable text.
-			if (!System.Enum.TryParse<ProductTypeEnum>(typeAttr, ignoreCase: true, out type) || type == ProductTypeEnum.Invalid)
+			if (!Enum.TryParse<ProductTypeEnum>(typeAttr, ignoreCase: true, out type) || type == ProductTypeEnum.Invalid)
 			{
 				Logger.Instance.WriteErrorMessageToLog(string.Format("Unable to parse a valid Product Type from the value {0} in the TSEP definition file.", typeAttr));
 				return ProductTypeEnum.Invalid;
@@ -567,15 +567,15 @@ namespace Tekla.Structures.ObreZa.Objects
 			return type;
 		}
 
-		private static System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion> GetTeklaVersionsFromXmlElement(XmlNode xmlNode, string key)
+		private static List<TeklaVersion> GetTeklaVersionsFromXmlElement(XmlNode xmlNode, string key)
 		{
-			System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion> teklaVersions = new System.Collections.Generic.List<Tekla.Structures.ObreZa.TeklaVersion>();
+			List<TeklaVersion> teklaVersions = new List<TeklaVersion>();
 			XmlElement teklaVersionsXmlElement = xmlNode.SelectSingleNode("TeklaVersions") as XmlElement;
 			if (teklaVersionsXmlElement == null)
 			{
 				return teklaVersions;
 			}
-			System.Collections.Generic.List<string> uniqueVersionStrings = new System.Collections.Generic.List<string>();
+			List<string> uniqueVersionStrings = new List<string>();
 			XmlNodeList teklaVersionNodeList = teklaVersionsXmlElement.SelectNodes(key);
 			if (teklaVersionNodeList == null)
 			{
@@ -595,7 +595,7 @@ namespace Tekla.Structures.ObreZa.Objects
 					// One empty Name makes the whole list null rather than skipping the entry.
 					return null;
 				}
-				if (!Tekla.Structures.ObreZa.TeklaVersion.TryParse(versionString, out var version))
+				if (!TeklaVersion.TryParse(versionString, out var version))
 				{
 					// An unparseable version also discards the whole list. For the supported list,
 					// the constructor then throws on the null Item1, and the caller returns null.
@@ -613,7 +613,7 @@ namespace Tekla.Structures.ObreZa.Objects
 		private static BitmapImage GetIconFromPackage(Package package)
 		{
 			BitmapImage iconSource = new BitmapImage();
-			System.Uri packageIconUri = TepPath.CreateCompatiblePartUri(new System.Uri(TepObjectConstants.IconFileName, UriKind.Relative));
+			Uri packageIconUri = TepPath.CreateCompatiblePartUri(new Uri(TepObjectConstants.IconFileName, UriKind.Relative));
 			if (!package.PartExists(packageIconUri))
 			{
 				Logger.Instance.WriteMessageToLog("Error Package icon is missing.");
@@ -656,9 +656,9 @@ namespace Tekla.Structures.ObreZa.Objects
 		private static bool IsWithinRange(int valueToTest, int value1, int value2)
 		{
 			// The bounds may be given in either order, and both ends are inclusive.
-			if (valueToTest <= System.Math.Max(value1, value2))
+			if (valueToTest <= Math.Max(value1, value2))
 			{
-				return valueToTest >= System.Math.Min(value1, value2);
+				return valueToTest >= Math.Min(value1, value2);
 			}
 			return false;
 		}
@@ -801,7 +801,7 @@ namespace Tekla.Structures.ObreZa.Objects
 				Logger.Instance.WriteErrorMessageToLog($"Error - the maximum supported Tekla Structures version value: {MaxSupportedTeklaVersion} is not TEP compatible.");
 				anyInvalid = true;
 			}
-			foreach (Tekla.Structures.ObreZa.TeklaVersion version in SupportedTeklaVersions)
+			foreach (TeklaVersion version in SupportedTeklaVersions)
 			{
 				if (!version.IsTepCompatibleVersion())
 				{
