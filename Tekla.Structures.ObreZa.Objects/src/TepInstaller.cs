@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Packaging;
+using System.Threading;
 using Tekla.Structures.ObreZa.CommonUtilities;
 
 namespace Tekla.Structures.ObreZa.Objects
@@ -14,7 +20,7 @@ namespace Tekla.Structures.ObreZa.Objects
         private readonly string targetTeklaVersionDataDir;
         private string uninstallFolder;
         private string packageFilePath;
-        private System.Collections.Generic.List<string> registryEdits;
+        private List<string> registryEdits;
 
         #endregion
 
@@ -25,7 +31,7 @@ namespace Tekla.Structures.ObreZa.Objects
             targetTeklaVersion = targetVersion;
             targetTeklaVersionDataDir = dataDir;
             this.TargetTeklaVersionBinDir = teklaBinDir;
-            this.SharedFiles = new System.Collections.Generic.List<string>();
+            this.SharedFiles = new List<string>();
             EnvironmentsTracker = tracker;
 
             // A caller-supplied temp folder is used as given. The default folder is created clean
@@ -58,7 +64,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         public string TargetTeklaVersionBinDir { get; private set; }
 
-        public System.Collections.Generic.IList<string> SharedFiles { get; }
+        public IList<string> SharedFiles { get; }
 
         public IEnvironmentsTracker EnvironmentsTracker { get; private set; }
 
@@ -72,7 +78,7 @@ namespace Tekla.Structures.ObreZa.Objects
             {
                 this.BackupFileTracker = new TepRollBackFileTracker();
                 Logger.Instance.WriteMessageToLog("Package file found.");
-                using (var package = System.IO.Packaging.Package.Open(packageFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (var package = Package.Open(packageFilePath, FileMode.Open, FileAccess.Read))
                 {
                     // Each package gets a fresh GUID state, so ids from an earlier install in the
                     // same process don't carry over.
@@ -125,7 +131,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
                 return false;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Instance.WriteErrorMessageToLog("Package file may be open or locked - please check and retry.");
                 Logger.Instance.WriteExceptionToLog(ex);
@@ -159,7 +165,7 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             // This always deletes the default Tekla_TEP folder, even when a custom TempFolder was
             // passed to the constructor.
-            var tepTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
+            var tepTempFolder = Path.Combine(Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
             if (!FileUtilities.DeleteFilesAndFoldersRecursively(tepTempFolder))
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - unable to clean up the temporary folder: " + tepTempFolder);
@@ -182,7 +188,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 WriteInstalledFileRecord();
         }
 
-        private bool ReadAndValidatePackageManifest(System.IO.Packaging.Package package)
+        private bool ReadAndValidatePackageManifest(Package package)
         {
             this.InstallationDefinition = TepInstallationDefinition.CreateDefinitionFromPackageManifest(package, targetTeklaVersion, targetTeklaVersionDataDir, this.EnvironmentsTracker);
             return this.InstallationDefinition != null;
@@ -190,37 +196,37 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private bool SetupUserTempFolder()
         {
-            var newTempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
+            var newTempFolder = Path.Combine(Path.GetTempPath(), TepObjectConstants.TepTempFolderName);
             this.TempFolder = newTempFolder;
             Logger.Instance.WriteMessageToLog("Setting temporary folder to:", newTempFolder);
             return FileUtilities.CreateCleanFolder(newTempFolder);
         }
 
-        private bool ExtractFilesToTempFolder(System.IO.Packaging.Package package)
+        private bool ExtractFilesToTempFolder(Package package)
         {
             foreach (var packagePart in package.GetParts())
             {
                 // A part URI such as "/Data/a%20b.txt" becomes "Data/a b.txt". It is resolved
                 // against the temp folder, then checked, so ".." segments can't escape.
-                var pathString = System.Uri.UnescapeDataString(packagePart.Uri.ToString().TrimStart('/'));
-                var outputPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(this.TempFolder, pathString));
+                var pathString = Uri.UnescapeDataString(packagePart.Uri.ToString().TrimStart('/'));
+                var outputPath = Path.GetFullPath(Path.Combine(this.TempFolder, pathString));
                 if (!IsPathInsideFolder(outputPath, this.TempFolder))
                 {
                     Logger.Instance.WriteErrorMessageToLog("Error - Package part resolves outside the temporary folder:", pathString);
                     return false;
                 }
 
-                var outputPathDir = System.IO.Path.GetDirectoryName(outputPath);
-                if (outputPathDir == null || (!System.IO.Directory.Exists(outputPathDir) && !FileUtilities.CreateDirectory(outputPathDir)))
+                var outputPathDir = Path.GetDirectoryName(outputPath);
+                if (outputPathDir == null || (!Directory.Exists(outputPathDir) && !FileUtilities.CreateDirectory(outputPathDir)))
                 {
                     // if the directory doesn't exist, and we cannot create it, we've failed.
                     return false;
                 }
 
-                using (var packageStream = packagePart.GetStream(System.IO.FileMode.Open, System.IO.FileAccess.Read))
+                using (var packageStream = packagePart.GetStream(FileMode.Open, FileAccess.Read))
                 {
                     // Create truncates, so a file left in a reused temp folder is replaced whole.
-                    using (var destinationStream = System.IO.File.Create(outputPath))
+                    using (var destinationStream = File.Create(outputPath))
                     {
                         packageStream.CopyTo(destinationStream);
                     }
@@ -232,17 +238,17 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private static bool IsPathInsideFolder(string fullPath, string folder)
         {
-            var baseFolder = System.IO.Path.GetFullPath(folder);
+            var baseFolder = Path.GetFullPath(folder);
             // A trailing separator is added so that a sibling folder with the same prefix, such as
             // "C:\Temp\Tekla_TEP2", does not match "C:\Temp\Tekla_TEP". The comparison ignores
             // case to match Windows paths.
-            if (!baseFolder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), System.StringComparison.Ordinal) &&
-                !baseFolder.EndsWith(System.IO.Path.AltDirectorySeparatorChar.ToString(), System.StringComparison.Ordinal))
+            if (!baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal) &&
+                !baseFolder.EndsWith(Path.AltDirectorySeparatorChar.ToString(), StringComparison.Ordinal))
             {
-                baseFolder += System.IO.Path.DirectorySeparatorChar;
+                baseFolder += Path.DirectorySeparatorChar;
             }
 
-            return fullPath.StartsWith(baseFolder, System.StringComparison.OrdinalIgnoreCase);
+            return fullPath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase);
         }
 
         private bool CompareSourceFilesInTempFolderToManifest()
@@ -255,7 +261,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 foreach (var tepFile in fileList)
                 {
                     var sourceFileLocation = tepFile.SourcePath.GetLocationUriString().Replace('/', '\\');
-                    var fileToLookFor = System.IO.Path.Combine(this.TempFolder, sourceFileLocation);
+                    var fileToLookFor = Path.Combine(this.TempFolder, sourceFileLocation);
                     Logger.Instance.WriteMessageToLog("Looking for:", fileToLookFor);
                     // Wildcard entries can't be checked for existence, so they are skipped with a
                     // warning rather than counted as missing.
@@ -269,13 +275,13 @@ namespace Tekla.Structures.ObreZa.Objects
                     // The loop polls up to 10 times, sleeping 1 ms each time, in case the
                     // extracted files are not yet visible. The final check below decides the
                     // result.
-                    while (!System.IO.File.Exists(fileToLookFor) && tryCount++ < 10)
+                    while (!File.Exists(fileToLookFor) && tryCount++ < 10)
                     {
-                        System.Threading.Thread.Sleep(1);
-                        Logger.Instance.WriteMessageToLog("Retrying, count =", tryCount.ToString(System.Globalization.CultureInfo.CurrentCulture));
+                        Thread.Sleep(1);
+                        Logger.Instance.WriteMessageToLog("Retrying, count =", tryCount.ToString(CultureInfo.CurrentCulture));
                     }
 
-                    if (!System.IO.File.Exists(fileToLookFor))
+                    if (!File.Exists(fileToLookFor))
                     {
                         result = false;
                         Logger.Instance.WriteMessageToLog("File missing from unpacked files:", fileToLookFor);
@@ -299,7 +305,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // what this run installs.
             this.InstalledFileTracker = new TepInstalledFileTracker(InstallationDefinition.Product);
 
-            if (!System.IO.Directory.Exists(TempFolder))
+            if (!Directory.Exists(TempFolder))
             {
                 return false;
             }
@@ -332,7 +338,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // The folder is named "{name}{version}{upgradeCode}", for example "{Tool}{1.0}{abc}".
             // Reinstalling the same product and version reuses the folder after cleaning it.
             var uninstallFolderName = "{" + InstallationDefinition.Product.ProductName + "}" + "{" + InstallationDefinition.Product.ProductVersion + "}" + "{" + InstallationDefinition.Product.UpgradeCode + "}";
-            var fullUninstallFolder = System.IO.Path.Combine(TepObjectUtilities.GetInstalledExtensionsFolderPathForVersion(targetTeklaVersionDataDir), uninstallFolderName);
+            var fullUninstallFolder = Path.Combine(TepObjectUtilities.GetInstalledExtensionsFolderPathForVersion(targetTeklaVersionDataDir), uninstallFolderName);
 
             Logger.Instance.WriteMessageToLog("Setting uninstall folder to:", fullUninstallFolder);
             uninstallFolder = fullUninstallFolder;
@@ -342,23 +348,23 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool CopyManifestToUninstallFolder()
         {
             Logger.Instance.WriteMessageToLog("Copying manifest from temporary folder to uninstall folder.");
-            var manifestFile = System.IO.Path.Combine(this.TempFolder, TepObjectConstants.ManifestFileName);
-            if (!System.IO.File.Exists(manifestFile))
+            var manifestFile = Path.Combine(this.TempFolder, TepObjectConstants.ManifestFileName);
+            if (!File.Exists(manifestFile))
             {
                 Logger.Instance.WriteErrorMessageToLog("Error - Unable to find manifest file in temporary folder.", manifestFile);
                 return false;
             }
 
-            var manifestDestination = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.ManifestFileName);
+            var manifestDestination = Path.Combine(this.uninstallFolder, TepObjectConstants.ManifestFileName);
 
             try
             {
-                System.IO.File.Copy(manifestFile, manifestDestination, true);
+                File.Copy(manifestFile, manifestDestination, true);
                 Logger.Instance.WriteMessageToLog("Manifest copied successfully.");
                 Logger.Instance.WriteBlankLine();
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Instance.WriteExceptionToLog(ex);
                 return false;
@@ -368,23 +374,23 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool CopyIconToUninstallFolder()
         {
             Logger.Instance.WriteMessageToLog("Copying icon from temporary folder to uninstall folder.");
-            var iconFile = System.IO.Path.Combine(this.TempFolder, TepObjectConstants.IconFileName);
-            if (!System.IO.File.Exists(iconFile))
+            var iconFile = Path.Combine(this.TempFolder, TepObjectConstants.IconFileName);
+            if (!File.Exists(iconFile))
             {
                 Logger.Instance.WriteErrorMessageToLog("Unable to find icon file in temporary folder:", iconFile);
                 // A missing icon doesn't fail the install. A failed copy of an existing icon does.
                 return true; // a missing package icon isn't an issue.
             }
 
-            var iconDestination = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.IconFileName);
+            var iconDestination = Path.Combine(this.uninstallFolder, TepObjectConstants.IconFileName);
             try
             {
-                System.IO.File.Copy(iconFile, iconDestination, true);
+                File.Copy(iconFile, iconDestination, true);
                 Logger.Instance.WriteMessageToLog("Icon copied.");
                 Logger.Instance.WriteBlankLine();
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Instance.WriteExceptionToLog(ex);
                 return false;
@@ -394,38 +400,38 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool SavePackageFileInUninstallFolder(bool deletePackageFile = true)
         {
             Logger.Instance.WriteMessageToLog("Moving package file to uninstall folder.");
-            if (!System.IO.File.Exists(packageFilePath))
+            if (!File.Exists(packageFilePath))
             {
                 Logger.Instance.WriteErrorMessageToLog("Unable to find package file to archive:", packageFilePath);
                 return false;
             }
 
-            var packageFileName = System.IO.Path.GetFileName(packageFilePath);
+            var packageFileName = Path.GetFileName(packageFilePath);
             if (string.IsNullOrEmpty(packageFileName))
             {
                 Logger.Instance.WriteErrorMessageToLog("Unable to get file name from ", packageFilePath);
                 return false;
             }
 
-            var packageDestinationFile = System.IO.Path.Combine(this.uninstallFolder, packageFileName);
+            var packageDestinationFile = Path.Combine(this.uninstallFolder, packageFileName);
             try
             {
                 // File.Move throws if the destination exists, so any older archived copy is
                 // deleted first.
-                if (System.IO.File.Exists(packageDestinationFile))
+                if (File.Exists(packageDestinationFile))
                 {
-                    System.IO.File.Delete(packageDestinationFile);
+                    File.Delete(packageDestinationFile);
                 }
 
-                var packageDestinationDirectory = new System.IO.FileInfo(packageDestinationFile).DirectoryName;
+                var packageDestinationDirectory = new FileInfo(packageDestinationFile).DirectoryName;
                 if (deletePackageFile)
                 {
-                    System.IO.File.Move(packageFilePath, packageDestinationFile);
+                    File.Move(packageFilePath, packageDestinationFile);
                     Logger.Instance.WriteMessageToLog("Package file moved to: " + packageDestinationDirectory);
                 }
                 else
                 {
-                    System.IO.File.Copy(packageFilePath, packageDestinationFile);
+                    File.Copy(packageFilePath, packageDestinationFile);
                     Logger.Instance.WriteMessageToLog("Package file moved.");
                 }
 
@@ -435,7 +441,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 Logger.Instance.WriteBlankLine();
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Logger.Instance.WriteExceptionToLog(ex);
                 return false;
@@ -445,15 +451,15 @@ namespace Tekla.Structures.ObreZa.Objects
         private bool WriteInstalledFileRecord()
         {
             Logger.Instance.WriteMessageToLog("Writing installed file record to uninstall folder.");
-            var uninstallRecordPath = System.IO.Path.Combine(this.uninstallFolder, TepObjectConstants.UninstallRecordFolderName, TepObjectConstants.UninstallRecordFileName);
-            var dir = System.IO.Path.GetDirectoryName(uninstallRecordPath);
-            if (dir != null && !System.IO.Directory.Exists(dir))
+            var uninstallRecordPath = Path.Combine(this.uninstallFolder, TepObjectConstants.UninstallRecordFolderName, TepObjectConstants.UninstallRecordFileName);
+            var dir = Path.GetDirectoryName(uninstallRecordPath);
+            if (dir != null && !Directory.Exists(dir))
             {
                 try
                 {
                     FileUtilities.CreateDirectory(dir);
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Logger.Instance.WriteExceptionToLog(ex);
                     return false;
@@ -480,7 +486,7 @@ namespace Tekla.Structures.ObreZa.Objects
         private void UpdateSharedFilesInfo()
         {
             var success = true;
-            registryEdits = new System.Collections.Generic.List<string>();
+            registryEdits = new List<string>();
             foreach (var sharedFile in this.SharedFiles)
             {
                 // A false return counts as a failure. Only files whose counter was incremented are
@@ -520,7 +526,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private void RemovePackageIfStillQueued() 
         {
-            if(!System.IO.File.Exists(packageFilePath))
+            if(!File.Exists(packageFilePath))
             {
                 return;
             }
@@ -528,7 +534,7 @@ namespace Tekla.Structures.ObreZa.Objects
             var toBeInstalledFolder = TepObjectUtilities.GetPackagesToInstallFolderPathForVersion(targetTeklaVersionDataDir);
             // The package is only moved when its path contains the to-be-installed folder,
             // ignoring case. Packages installed from elsewhere are left in place.
-            if (packageFilePath.IndexOf(toBeInstalledFolder, System.StringComparison.InvariantCultureIgnoreCase) < 0)
+            if (packageFilePath.IndexOf(toBeInstalledFolder, StringComparison.InvariantCultureIgnoreCase) < 0)
             {
                 return;
             }
