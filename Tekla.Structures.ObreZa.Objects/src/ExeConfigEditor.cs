@@ -215,14 +215,14 @@ namespace Tekla.Structures.ObreZa.Objects
             }
         }
 
-        private System.Xml.Linq.XElement ToXElement(XmlNode node)
+        private XElement ToXElement(XmlNode node)
         {
-            System.Xml.Linq.XElement xElement = null;
+            XElement xElement = null;
             if (node != null)
             {
                 // The node is reparsed from its markup so LINQ to XML can query it; the copy is
                 // detached, so changes to it do not reach the document.
-                xElement = System.Xml.Linq.XElement.Parse(node.OuterXml);
+                xElement = XElement.Parse(node.OuterXml);
             }
 
             return xElement;

@@ -410,7 +410,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
                     // Each reference is checked against the component dictionary; a missing one is
                     // logged, and checking goes on so every missing reference is reported.
-                    if (!definition.ComponentDictionary.TryGetComponent((string)tepcomponentRef.ReferencedObjectId, out tepComponent))
+                    if (!definition.ComponentDictionary.TryGetComponent(tepcomponentRef.ReferencedObjectId, out tepComponent))
                     {
                         Logger.Instance.WriteErrorMessageToLog(
                             $"Error - cannot find component: {tepcomponentRef.ReferencedObjectId} referenced in feature: {feature.ObjectId}");
@@ -764,7 +764,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 if (shortcut != null && shortcut.IsValid() && !this.ShortcutDictionary.ContainsKey(shortcut.ObjectId))
                 {
                     // add id to dictionary
-                    this.ShortcutDictionary.Add((string)shortcut.ObjectId, shortcut);
+                    this.ShortcutDictionary.Add(shortcut.ObjectId, shortcut);
                 }
                 else
                 {

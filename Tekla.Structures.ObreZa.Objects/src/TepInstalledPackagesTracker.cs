@@ -231,7 +231,7 @@ namespace Tekla.Structures.ObreZa.Objects
             // The list is replaced rather than cleared, so repeated updates never duplicate
             // records, and a list already handed out by the getter is left unchanged.
             PackageRecords = new List<TepInstalledPackageRecord>();
-            bool toRetNoIssues = true;
+            bool noIssues = true;
 
             try
             {
@@ -241,7 +241,7 @@ namespace Tekla.Structures.ObreZa.Objects
                     string dataDir = installedVersionRecord.DataDirectory;
                     // The installation name plus " - " goes in front of each descriptive name, so
                     // the same package installed for several versions gets distinct names.
-                    toRetNoIssues &= this.GetPackageRecordsInDataDirectory(dataDir, installedVersionRecord.Name + " - ", false);
+                    noIssues &= this.GetPackageRecordsInDataDirectory(dataDir, installedVersionRecord.Name + " - ", false);
                 }
             }
 
@@ -251,10 +251,10 @@ namespace Tekla.Structures.ObreZa.Objects
                 // gathered before it stay in PackageRecords.
                 Logger.Instance.WriteExceptionToLog(exception);
                 Logger.Instance.WriteErrorMessageToLog("Error when trying to get installed file record.");
-                toRetNoIssues = false;
+                noIssues = false;
             }
 
-            return toRetNoIssues;
+            return noIssues;
         }
 
         /// <summary>
@@ -358,22 +358,22 @@ namespace Tekla.Structures.ObreZa.Objects
                     return null;
                 }
 
-                var toRet = new BitmapImage();
+                var icon = new BitmapImage();
                 using (FileStream stream = new FileStream(imageFilePath, FileMode.Open, FileAccess.Read))
                 {
-                    toRet.BeginInit();
+                    icon.BeginInit();
 
                     // The image is decoded at 200 pixels wide to keep memory low. Height is not
                     // set, so the aspect ratio is kept.
-                    toRet.DecodePixelWidth = 200;
-                    toRet.StreamSource = stream;
+                    icon.DecodePixelWidth = 200;
+                    icon.StreamSource = stream;
                     // OnLoad makes the whole image decode during EndInit. Without it the bitmap
                     // would try to read from the stream after the using block has closed it.
-                    toRet.CacheOption = BitmapCacheOption.OnLoad;
-                    toRet.EndInit();
+                    icon.CacheOption = BitmapCacheOption.OnLoad;
+                    icon.EndInit();
                 }
 
-                return toRet;
+                return icon;
             }
             catch (Exception e)
             {
@@ -455,8 +455,8 @@ namespace Tekla.Structures.ObreZa.Objects
 
             // The folder name is split on curly braces with empty parts dropped, and it must give
             // exactly three parts. For a name like "A{B}{C}" the parts are "A", "B" and "C". Parts
-            // 0 and 1 make the descriptive name, part 1 is the product name and part 2 is read as
-            // the upgrade code Guid.
+            // 0 and 1, the product name and version, make the descriptive name, and part 2 is read
+            // as the upgrade code Guid.
             data = folderName.Split(new[] { '{', '}' }, StringSplitOptions.RemoveEmptyEntries);
             if (data.Count() != 3)
             {
@@ -533,9 +533,9 @@ namespace Tekla.Structures.ObreZa.Objects
                 // Guid. That exception is not caught here, so it ends the whole folder scan and
                 // the caller's catch handles it. Records added before it stay in PackageRecords.
                 Guid upgradeCode = new Guid(data[2]);
-                string productName = data[1];
+                string productVersion = data[1];
                 PackageRecords.Add(new TepInstalledPackageRecord(product, descriptiveName, subfolder,
-                    upgradeCode, productName, remove, infoIcon, installedDate,
+                    upgradeCode, productVersion, remove, infoIcon, installedDate,
                     tsepPackagefilepath));
             }
             return true;

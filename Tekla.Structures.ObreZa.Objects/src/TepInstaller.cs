@@ -45,8 +45,7 @@ namespace Tekla.Structures.ObreZa.Objects
 
             if (string.IsNullOrWhiteSpace(tempFolder) && !this.SetupUserTempFolder())
             {
-                var message = "Trying to install on a system where unable to find or set user's temp folder path.";
-                Logger.Instance.WriteErrorMessageToLog(message);
+                Logger.Instance.WriteErrorMessageToLog("Trying to install on a system where unable to find or set user's temp folder path.");
             }
         }
 
@@ -325,10 +324,8 @@ namespace Tekla.Structures.ObreZa.Objects
 
         private bool RollBackInstallation()
         {
-            var result = true;
             // The non-short-circuit '&' makes both rollbacks run even when the first one fails.
-            return result
-                   & BackupFileTracker.RollBackFiles()
+            return BackupFileTracker.RollBackFiles()
                    & this.RollBackSharedFilesInfo();
         }
 
@@ -476,7 +473,7 @@ namespace Tekla.Structures.ObreZa.Objects
                 return true;
             }
 
-            Logger.Instance.WriteErrorMessageToLog("Error - This package does not support Tekla Structures version:", (string)targetTeklaVersion);
+            Logger.Instance.WriteErrorMessageToLog("Error - This package does not support Tekla Structures version:", targetTeklaVersion);
             // The package is still open here, so a copy would fail while the delete may not. The
             // finally block of OpenPackageAndInstallFiles moves a queued package out of the queue
             // once it is closed, so it is not retried against this version.

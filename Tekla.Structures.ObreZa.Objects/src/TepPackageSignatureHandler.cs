@@ -234,11 +234,11 @@ namespace Tekla.Structures.ObreZa.Objects
                 return new TepSignatureVerificationRecord(TepSignatureState.SignedInvalid, null);
 			}
 
-			string signer1DistinguishedName =
+			string signerDistinguishedName =
 				GetDistinguishedNameCommonNameProperty(signer.SubjectName);
-			string signer1DistinguishedCompanyName =
+			string signerDistinguishedCompanyName =
 				GetDistinguishedNameOrganizationNameProperty(signer.SubjectName);
-			if (string.IsNullOrEmpty(signer1DistinguishedName))
+			if (string.IsNullOrEmpty(signerDistinguishedName))
 			{
 				Logger.Instance.WriteErrorMessageToLog(
 					"Error - selected package digital signature signer cannot be identified.");
@@ -247,12 +247,12 @@ namespace Tekla.Structures.ObreZa.Objects
 
 			// When the subject or issuer has no O= entry, the CN value is used as the company name
 			// instead.
-			string signerCompanyName = string.IsNullOrEmpty(signer1DistinguishedCompanyName) ? signer1DistinguishedName : signer1DistinguishedCompanyName;
+			string signerCompanyName = string.IsNullOrEmpty(signerDistinguishedCompanyName) ? signerDistinguishedName : signerDistinguishedCompanyName;
 			string certificateAuthorityCompanyName = string.IsNullOrEmpty(signingCertificateAuthorityCompanyName) ? signingCertificateAuthority : signingCertificateAuthorityCompanyName;
            
 			// Issuer CN equal to subject CN is taken as self-signed; the date checks below are
 			// then skipped.
-			if (signingCertificateAuthority == signer1DistinguishedName)
+			if (signingCertificateAuthority == signerDistinguishedName)
 			{
 				Logger.Instance.WriteMessageToLog("Warning - selected package is signed with a self-signed digital signature.");
 				return new TepSignatureVerificationRecord(TepSignatureState.SelfSigned, signerCompanyName, certificateAuthorityCompanyName, notValidBeforeDate, notValidAfterDate);

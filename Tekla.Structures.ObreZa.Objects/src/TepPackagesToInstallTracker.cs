@@ -78,11 +78,11 @@ namespace Tekla.Structures.ObreZa.Objects
 			}
 
             // A copy is iterated so the loop does not depend on the list changing underneath it.
-            foreach (var packageToInstallTracker in this.packageRecords.ToList())
+            foreach (var packageRecord in this.packageRecords.ToList())
             {
-                if (installedPackagesTracker.InstalledExtensionsDescriptiveNamesList.Contains(packageToInstallTracker.DescriptiveName))
+                if (installedPackagesTracker.InstalledExtensionsDescriptiveNamesList.Contains(packageRecord.DescriptiveName))
                 {
-                    installedPackages.Add(GetRecordByDescriptiveName(packageToInstallTracker.DescriptiveName, this.packageRecords));
+                    installedPackages.Add(GetRecordByDescriptiveName(packageRecord.DescriptiveName, this.packageRecords));
                 }
             }
 

@@ -162,12 +162,12 @@ namespace Tekla.Structures.ObreZa.Objects
             // The lazy match takes the shortest %...% span, so "%A%\%B%" yields two tokens rather
             // than one spanning both.
             var pathVariableRegex = new Regex("%.*?%");
-            var isSkipLoopConditionMet = true;
+            var pathHasVariables = true;
             var passCount = 0;
 
             // Loop over possible path variables, replacing them with their values.
             // The loop ends once there are no path variables to replace in the current path.
-            while (isSkipLoopConditionMet)
+            while (pathHasVariables)
             {
                 // Step 1. Repeatedly replace path variables (%KEY%) found in the working path with the corresponding path associated with the key.
                 var matches = pathVariableRegex.Matches(workingPath);
@@ -175,8 +175,8 @@ namespace Tekla.Structures.ObreZa.Objects
                 // %KEY% tokens; e.g. A="%B%\x", B="C:\d" turns "%A%\y" into "%B%\x\y" and then
                 // "C:\d\x\y". A chain of keys takes at most one pass a key, so a pass beyond that
                 // means a key whose value leads back to itself, and the path is unresolvable.
-                isSkipLoopConditionMet = matches.Count > 0;
-                if (isSkipLoopConditionMet && passCount++ > this.pathDictionary.Count)
+                pathHasVariables = matches.Count > 0;
+                if (pathHasVariables && passCount++ > this.pathDictionary.Count)
                 {
                     Logger.Instance.WriteErrorMessageToLog("Error - A path variable leads back to itself in path:", pathWithVariables);
                     return null;
@@ -185,13 +185,13 @@ namespace Tekla.Structures.ObreZa.Objects
                 foreach (var match in matches)
                 {
                     var pathVariable = match.ToString().TrimStart('%').TrimEnd('%');
-                    if (pathDictionary.TryGetValue(pathVariable, out var tuple) &&
-                        tuple != null &&
-                        !string.IsNullOrEmpty(tuple.ParameterisedPath))
+                    if (pathDictionary.TryGetValue(pathVariable, out var variablePath) &&
+                        variablePath != null &&
+                        !string.IsNullOrEmpty(variablePath.ParameterisedPath))
                     {
                         // Replace swaps every occurrence of the token at once, so a later match of
                         // the same token finds nothing left and changes nothing.
-                        workingPath = workingPath.Replace(match.ToString(), tuple.ParameterisedPath);
+                        workingPath = workingPath.Replace(match.ToString(), variablePath.ParameterisedPath);
                     }
                     else
                     {
@@ -214,7 +214,7 @@ namespace Tekla.Structures.ObreZa.Objects
         {
             // A path with an empty or whitespace value makes GetResolvedPath throw rather than
             // report false.
-            var allPaths = this.pathDictionary.Select(tuple => tuple.Value.ParameterisedPath).ToList();
+            var allPaths = this.pathDictionary.Select(pair => pair.Value.ParameterisedPath).ToList();
 
             return this.CheckAllPathVariablesAreResolvable(allPaths);
         }

@@ -382,7 +382,7 @@ namespace Tekla.Structures.ObreZa.Objects
 			foreach (TeklaVersion version in SupportedTeklaVersions)
 			{
 				writer.WriteStartElement("TeklaVersion");
-				writer.WriteAttributeString("Name", (string)version);
+				writer.WriteAttributeString("Name", version);
 				writer.WriteEndElement();
 			}
 			// The limits are written only when set. Reading the file back restores them, or falls
@@ -390,13 +390,13 @@ namespace Tekla.Structures.ObreZa.Objects
 			if (!(MinSupportedTeklaVersion == null))
 			{
 				writer.WriteStartElement(TepObjectConstants.MinVersionKey);
-				writer.WriteAttributeString("Name", (string)MinSupportedTeklaVersion);
+				writer.WriteAttributeString("Name", MinSupportedTeklaVersion);
 				writer.WriteEndElement();
 			}
 			if (!(MaxSupportedTeklaVersion == null))
 			{
 				writer.WriteStartElement(TepObjectConstants.MaxVersionKey);
-				writer.WriteAttributeString("Name", (string)MaxSupportedTeklaVersion);
+				writer.WriteAttributeString("Name", MaxSupportedTeklaVersion);
 				writer.WriteEndElement();
 			}
 			writer.WriteEndElement();
@@ -601,7 +601,7 @@ namespace Tekla.Structures.ObreZa.Objects
 					// the constructor then throws on the null Item1, and the caller returns null.
 					return null;
 				}
-				if (!uniqueVersionStrings.Contains((string)version))
+				if (!uniqueVersionStrings.Contains(version))
 				{
 					uniqueVersionStrings.Add(versionString);
 					teklaVersions.Add(version);
